@@ -1,0 +1,18 @@
+using System.Data.SQLite;
+using SMClientData;
+
+namespace SMServices
+{
+    public class SQLiteDatabaseLayer : IDatabaseLayer
+    {
+        public DataStoreEntities CreateEFContext(bool longLivedConnection = true)
+        {
+            return SQLiteDatabase.CreateEFContext(longLivedConnection);
+        }
+
+        public int GetSchemaVersion()
+        {
+            return (int)SQLiteDatabase.SchemaVersion;
+        }
+    }
+}
