@@ -1,0 +1,9 @@
+namespace EDNLibrary
+{
+    using System;
+
+    public class EDNSensorConnectedEventArgs : EventArgs
+    {
+        public SensorInfo Info { get; set; }
+    }
+}

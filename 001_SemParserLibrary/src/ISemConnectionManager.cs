@@ -1,0 +1,9 @@
+namespace SemParserLibrary
+{
+    /// <summary>
+    /// A manager of sensor connections.
+    /// </summary>
+    public interface ISemConnectionManager
+    {
+    }
+}
