@@ -9,5 +9,9 @@ namespace SemParserLibrary
     [Serializable]
     public class SemSummaryInfo
     {
+        /// <summary>
+        /// Gets the session time of the sensor's last data frame
+        /// </summary>
+        public TimeSpan SessionTime { get; internal set; }
     }
 }
