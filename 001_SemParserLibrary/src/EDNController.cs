@@ -465,10 +465,11 @@ namespace EDNLibrary
         /// </summary>
         private void Connect(EDNNodeInformation node)
         {
-            DuplexChannelFactory<ISemEDNConnectionService> factory = new DuplexChannelFactory<ISemEDNConnectionService>(
-                new InstanceContext(new NodeCallback(this, node)), new NetTcpBinding(SecurityMode.None), new EndpointAddress(node.StreamUri));
+            DuplexChannelFactory<ISemEDNConnectionService> factory = null;
             try
             {
+                factory = new DuplexChannelFactory<ISemEDNConnectionService>(
+                    new InstanceContext(new NodeCallback(this, node)), new NetTcpBinding(SecurityMode.None), new EndpointAddress(node.StreamUri));
                 ISemEDNConnectionService service = factory.CreateChannel();
                 string nodeName = service.ConnectApplication(GetAdminInfo().ConnectionKey, this.ApplicationName);
                 node.Enabled = nodeName != null;
@@ -485,7 +486,10 @@ namespace EDNLibrary
             }
             catch (Exception)
             {
-                factory.Abort();
+                if (factory != null)
+                {
+                    factory.Abort();
+                }
             }
         }
 

@@ -107,7 +107,8 @@ namespace SemParserLibrary
         }
 
         /// <summary>
-        /// Terminates the connection managers, which closes their devices' connections.
+        /// Terminates the connection managers, which closes their devices' connections, and lets
+        /// them go: a new start takes the managers added after it.
         /// </summary>
         public void Stop()
         {
@@ -121,8 +122,11 @@ namespace SemParserLibrary
 
                 foreach (SemConnectionManager manager in this.managers)
                 {
+                    manager.ConnectionAdded -= this.OnConnectionAdded;
                     manager.Terminate();
                 }
+
+                this.managers.Clear();
             }
         }
 

@@ -13,6 +13,9 @@ namespace AssemblyLoader
 	{
 		private byte[] data;
 		private int length;
+		public CompressedPacket(byte[] source, int count) : this(source, 0, count)
+		{
+		}
 		public CompressedPacket(byte[] source, int offset, int count)
 		{
 			MemoryStream memoryStream = new MemoryStream();

@@ -1211,9 +1211,9 @@ namespace AssemblyLoader {
 
         DateTime configLastWrite;
         DateTime bluetoothConfigLastWrite;
-        private readonly object syncRoot;
+        private readonly object syncRoot = new object();
 
-        private readonly Dictionary<string, short> connectedSensors;
+        private readonly Dictionary<string, short> connectedSensors = new Dictionary<string, short>();
 
         int lastSensorReadTick;
 

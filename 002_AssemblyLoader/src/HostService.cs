@@ -43,6 +43,7 @@ namespace AssemblyLoader
 		}
 		public static void Main(string[] args)
 		{
+			AssemblyResolver.RegisterAssemblyResolver();
 			HostService service = new HostService();
 			bool restartHostService = false;
 			// Registered before anything else so that failures during startup are logged too.

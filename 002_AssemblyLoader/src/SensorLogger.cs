@@ -78,6 +78,16 @@ namespace AssemblyLoader {
             }
         }
 
+        public void CloseLogFile() {
+            try {
+                if (logWriter != null) {
+                    logWriter.Close();
+                }
+            } catch {
+            }
+            logWriter = null;
+        }
+
         public void LogRawData(string source, byte[] buffer, int offset, int count) {
             try {
                 if (logWriter != null) {

@@ -73,16 +73,22 @@ namespace SensorSimulator
         {
             StringBuilder received = new StringBuilder();
             byte[] buffer = new byte[256];
-            int count;
-            while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+            try
             {
-                received.Append(Encoding.ASCII.GetString(buffer, 0, count));
-                int mode;
-                while ((mode = received.ToString().IndexOf('m')) >= 0 && received.Length >= mode + 7)
+                int count;
+                while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    Send(stream, "M" + received.ToString(mode + 1, 6));
-                    received.Remove(0, mode + 7);
+                    received.Append(Encoding.ASCII.GetString(buffer, 0, count));
+                    int mode;
+                    while ((mode = received.ToString().IndexOf('m')) >= 0 && received.Length >= mode + 7)
+                    {
+                        Send(stream, "M" + received.ToString(mode + 1, 6));
+                        received.Remove(0, mode + 7);
+                    }
                 }
+            }
+            catch (IOException)
+            {
             }
 
             Environment.Exit(0);

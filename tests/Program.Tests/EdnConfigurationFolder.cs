@@ -35,8 +35,7 @@ namespace Program.Tests
         {
             return "<AdminInfo><Id>N1</Id><FriendlyName>Ward node</FriendlyName><NodeDomain>" + domain + "</NodeDomain>"
                 + "<DiscoveryBroadcastPort>" + discoveryPort + "</DiscoveryBroadcastPort><DiscoveryResponsePort>" + (discoveryPort + 1) + "</DiscoveryResponsePort>"
-                + "<TcpAddress>localhost</TcpAddress><TcpPort>9062</TcpPort><MaxConnections>5</MaxConnections><IdleTimeOut>300</IdleTimeOut>"
-                + "<AcceptedSensors><string>00001234</string></AcceptedSensors></AdminInfo>";
+                + "<TcpAddress>localhost</TcpAddress><TcpPort>9062</TcpPort><MaxConnections>5</MaxConnections><IdleTimeOut>300</IdleTimeOut></AdminInfo>";
         }
 
         public void Dispose()

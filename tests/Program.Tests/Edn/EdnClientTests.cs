@@ -12,7 +12,6 @@ using Xunit;
 
 namespace Program.Tests.Edn
 {
-    [Collection("EDN configuration")]
     public class EdnClientTests
     {
         private static byte[] Packet(string text, bool compress)
@@ -85,7 +84,7 @@ namespace Program.Tests.Edn
             {
                 Assert.Null(EDNConfigurationUtility.CreateInstance("test"));
 
-                folder.Write(EdnConfigurationFolder.Config, "<EDNConfiguration>" + EdnConfigurationFolder.AdminInfo(9060, "Ward")
+                folder.Write(EdnConfigurationFolder.Config, "<EDNConfiguration>" + EdnConfigurationFolder.AdminInfo(9060, "Ward").Replace("</AdminInfo>", "<AcceptedSensors><string>00001234</string></AcceptedSensors></AdminInfo>")
                     + "<SerialListener><Enabled>true</Enabled><PollTime>500</PollTime><AcceptedPorts><string>/dev/ttyS1</string></AcceptedPorts></SerialListener></EDNConfiguration>");
                 EDNConfigurationUtility configuration = EDNConfigurationUtility.CreateInstance("test");
                 EDNAdminInfo admin = configuration.GetAdminInfo();

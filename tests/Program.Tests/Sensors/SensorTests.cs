@@ -55,7 +55,6 @@ namespace Program.Tests.Sensors
         }
     }
 
-    [Collection("Devices")]
     public class SensorTests
     {
         private static void PlaysThroughTheManager(SemConnectionManager manager, string target, string serial)
