@@ -10,6 +10,8 @@ namespace EDNLibrary
     /// </summary>
     public class BluetoothServices
     {
+        private static readonly string SensorFilePath = Path.Combine(EDNController.DefaultConfigurationPath, "EDNBTConnections.json");
+
         private IList<LanratiaBluetoothSensorInfo> sensors;
 
         /// <summary>
@@ -21,7 +23,7 @@ namespace EDNLibrary
         {
             if (this.sensors == null || reload)
             {
-                string path = Path.Combine(EDNController.DefaultConfigurationPath, "EDNBTConnections.json");
+                string path = SensorFilePath;
                 if (!File.Exists(path))
                 {
                     this.sensors = new List<LanratiaBluetoothSensorInfo>();
@@ -36,6 +38,19 @@ namespace EDNLibrary
             }
 
             return this.sensors;
+        }
+
+        /// <summary>
+        /// Writes the configured sensors.
+        /// </summary>
+        public void WriteSensorInformation(IList<LanratiaBluetoothSensorInfo> sensors)
+        {
+            using (FileStream stream = File.Create(SensorFilePath))
+            {
+                new DataContractJsonSerializer(typeof(List<LanratiaBluetoothSensorInfo>)).WriteObject(stream, new List<LanratiaBluetoothSensorInfo>(sensors));
+            }
+
+            this.sensors = sensors;
         }
     }
 }

@@ -51,6 +51,26 @@ namespace EDNLibrary
             this.Set("AdminInfo", info);
         }
 
+        public void SetAccessServerInfo(AccessServerListenerInfo info)
+        {
+            this.Set("AccessServerListener", info);
+        }
+
+        public void SetBluetoothListenerInfo(BluetoothListenerInfo info)
+        {
+            this.Set("BluetoothListener", info);
+        }
+
+        public void SetSerialListenerInfo(SerialListenerInfo info)
+        {
+            this.Set("SerialListener", info);
+        }
+
+        public void SetIWrapListenerInfo(SerialListenerInfo info)
+        {
+            this.Set("IWrapListener", info);
+        }
+
         public AccessServerListenerInfo GetAccessServerInfo()
         {
             return this.Get<AccessServerListenerInfo>("AccessServerListener");

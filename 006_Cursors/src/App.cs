@@ -592,7 +592,7 @@ namespace Cursors
 		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
 		public static void Main()
 		{
-			App app = new App();
+			App app = new App(true);
 			app.InitializeComponent();
 			int exitCode = app.Run();
 		}

@@ -15,5 +15,9 @@ namespace WrapServerUtilities
         string SerialNumber { get; }
 
         IList<WrapBluetoothDeviceInfo> DiscoverDevices(Action<WrapBluetoothDeviceInfo> found);
+
+        void ClearConnections();
+
+        void AddConnection(WrapConnectionInfo connection);
     }
 }

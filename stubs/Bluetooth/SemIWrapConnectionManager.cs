@@ -4,6 +4,7 @@ namespace SemCoreDecoderIWrapExtension
 {
     using System;
     using System.Collections.Generic;
+    using System.Threading;
     using EDNLibrary;
     using SemParserLibrary;
 
@@ -59,15 +60,19 @@ namespace SemCoreDecoderIWrapExtension
         }
 
         /// <summary>
-        /// Searches for sensors: with no module there is none, so the search completes at once.
+        /// Searches for sensors in the background: with no module there is none, so the search
+        /// completes at once.
         /// </summary>
         public void DiscoverDevicesAsync()
         {
-            EventHandler handler = this.SensorDiscoveryComplete;
-            if (handler != null)
+            ThreadPool.QueueUserWorkItem(state =>
             {
-                handler(this, EventArgs.Empty);
-            }
+                EventHandler handler = this.SensorDiscoveryComplete;
+                if (handler != null)
+                {
+                    handler(this, EventArgs.Empty);
+                }
+            });
         }
 
         public override void Start()
