@@ -1,5 +1,4 @@
 using System.Data.SQLite;
-using SMClientData;
 
 namespace SMServices
 {

@@ -11,7 +11,6 @@ using System.Security.Principal;
 using System.Security.Cryptography;
 using System.ServiceModel.Configuration;
 using System.Xml;
-using SMServices.Notifications;
 using System.ServiceModel.Web;
 using System.Web;
 using System.Net;
@@ -265,7 +264,7 @@ namespace SMServices
                     {
                         var metadataBehavior = new ServiceMetadataBehavior();
                         metadataBehavior.HttpGetEnabled = true;
-                        metadataBehavior.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
+                        metadataBehavior.MetadataExporter.SetPolicyVersion(PolicyVersion.Policy15);
                         _hostConnections.Description.Behaviors.Add(metadataBehavior);
 
                         WebHttpBinding sbind = new WebHttpBinding();
@@ -312,6 +311,7 @@ namespace SMServices
                 }
 
                 _hostConnections.Authorization.ServiceAuthorizationManager = new SubjectManagementServiceAuthorizationManager();
+                _hostConnections.Description.Behaviors.Add(new MonoAuthorizationBehavior());
 
                 _hostConnections.Open();
 

@@ -14,11 +14,9 @@ using System.Collections.Specialized;
 using System.Security.Cryptography;
 using System.Data.Common;
 using SMLibrary;
-using SMLibrary.SubjectManagement.Datasets;
 using System.Xml.Serialization;
 using System.Net.Mail;
 using System.Data.SQLite;
-using SMLibrary.SubjectManagement;
 
 namespace SMServices
 	{

@@ -183,6 +183,11 @@ namespace SMServices
 
     public class ClientUser
     {
+        public enum UserType
+        {
+            SuperAdmin
+        }
+
         public ClientUser()
         {
             this.Client = new Client();

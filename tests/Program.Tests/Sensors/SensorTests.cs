@@ -68,11 +68,11 @@ namespace Program.Tests.Sensors
                     string id = uint.Parse(serial).ToString("D8");
                     Assert.Equal("created " + id, sensor.Next());
                     Assert.Equal("Connected " + id, sensor.Next());
+                    Assert.Equal("time 1", sensor.Next());
                     Assert.Equal(2, sensor.Device.SensorTypeId);
                     Assert.Equal(4, sensor.Device.SensorTypeVariantId);
                     Assert.True(sensor.Device.SensorTypeVariantSafeFlag);
                     Assert.Equal(15, sensor.Device.Firmware.MinorBuild);
-                    Assert.Equal("time 1", sensor.Next());
                     Assert.Equal("frame 4/4/4 40", sensor.Next());
                     Assert.Same(sensor.Device, SemDeviceManager.Instance.GetDeviceBySensorId(id, false));
 

@@ -14,6 +14,11 @@ namespace Lanratia.Bootstrapper
 		static readonly Dictionary<string, Assembly> _cache = new Dictionary<string, Assembly>();
 		static object _lock = new object();
 
+		public static void Main()
+		{
+			__eqbstrap__();
+		}
+
 		[STAThread]
 		public static void __eqbstrap__()
 		{

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace SMLibrary
+{
+    [CollectionDataContract]
+    public class SensorAllocationInfoCollection : List<SensorAllocationInfo>
+    {
+    }
+}

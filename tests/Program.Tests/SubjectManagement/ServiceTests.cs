@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using SMServices;
+using Xunit;
+
+namespace Program.Tests.SubjectManagement
+{
+    public class ServiceTests
+    {
+        // The job: the started service answers who it is, in XML and JSON, to a caller on this machine.
+        [Fact]
+        public void AStartedServiceAnswersItsInformationToThisMachine()
+        {
+            using (RunningService service = new RunningService())
+            {
+                Assert.Contains(">Test Subjects V2</string>", service.Get("GetServiceName"));
+                Assert.Equal("\"Test Subjects V2\"", service.Get("json/GetServiceName"));
+                Assert.Contains(">2</int>", service.Get("GetServiceVersion"));
+                Assert.Equal("2", service.Get("json/GetServiceVersion"));
+                Assert.Equal("\"SMS-TEST\"", service.Get("json/GetServerInstanceId"));
+            }
+        }
+
+        // The job: a caller with credentials that are not recognised is refused.
+        [Fact]
+        public void UnknownCredentialsAreRefused()
+        {
+            using (RunningService service = new RunningService())
+            {
+                service.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("nobody:wrong")));
+                Assert.Equal(HttpStatusCode.Unauthorized, service.Send(HttpMethod.Get, "GetServiceName").StatusCode);
+            }
+        }
+
+        [Fact]
+        public void ConsoleCommandsExitQuitAndUnknown()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.False(ServiceCore.Instance.ParseInputQuery("EXIT"));
+                Assert.False(ServiceCore.Instance.ParseInputQuery(" quit "));
+                Assert.True(ServiceCore.Instance.ParseInputQuery("status"));
+                Assert.Contains("? 'status' COMMAND UNKNOWN.", output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+    }
+}
