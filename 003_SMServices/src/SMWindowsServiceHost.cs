@@ -20,6 +20,7 @@ namespace SMServices
 
         public static void Main(string[] args)
         {
+            EdmSchemaResources.Register();
             SMWindowsServiceHost service = new SMWindowsServiceHost();
             if (Environment.UserInteractive)
             {

@@ -21,6 +21,7 @@ namespace Program.Tests.SubjectManagement
         private readonly bool hadSettings;
         public readonly ServiceCore Core = ServiceCore.NewInstance;
         public readonly HttpClient Client = new HttpClient();
+        public readonly bool Started;
 
         public RunningService(string options = "")
         {
@@ -29,7 +30,7 @@ namespace Program.Tests.SubjectManagement
             if (hadSettings) File.Copy(settings, backup, true);
             File.WriteAllText(settings, "<ConfigurationInfo><Name>Test Subjects</Name><ServerId>SMS-TEST</ServerId><ServiceAddress>http://localhost:18733</ServiceAddress>"
                 + "<PipeChannelEnabled>false</PipeChannelEnabled><Logging>true</Logging>" + options + "</ConfigurationInfo>");
-            Assert.True(Core.StartServices());
+            Started = Core.StartServices();
         }
 
         public HttpResponseMessage Send(HttpMethod method, string path, string body = null, string contentType = "application/xml")

@@ -16,6 +16,7 @@ namespace Program.Tests.SubjectManagement
         {
             using (RunningService service = new RunningService())
             {
+                Assert.True(service.Started);
                 Assert.Contains(">Test Subjects V2</string>", service.Get("GetServiceName"));
                 Assert.Equal("\"Test Subjects V2\"", service.Get("json/GetServiceName"));
                 Assert.Contains(">2</int>", service.Get("GetServiceVersion"));
