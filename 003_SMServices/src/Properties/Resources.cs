@@ -1,16 +1,13 @@
-using System.Configuration;
-
 namespace SMServices.Properties
 {
     /// <summary>
-    /// The service's resources: the password names are scrambled with (the "spw" setting of the
-    /// exe's configuration), and no licence key.
+    /// The service's resources: the password that names are scrambled with, and no licence key.
     /// </summary>
     internal static class Resources
     {
         internal static string spw
         {
-            get { return ConfigurationManager.AppSettings["spw"]; }
+            get { return "SubjectManagementNames"; }
         }
 
         internal static string pk
