@@ -86,7 +86,7 @@ namespace Program.Tests.Node
             using (RunningNode node = new RunningNode(300))
             {
                 string simulator = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/SensorSimulator/bin/Debug/net48/SensorSimulator.exe"));
-                using (Process sensor = Process.Start(new ProcessStartInfo("mono", simulator + " 127.0.0.1:" + RunningNode.SensorPort + " 4660 2") { UseShellExecute = false, RedirectStandardOutput = true }))
+                using (Process sensor = Process.Start(new ProcessStartInfo("mono", simulator + " 127.0.0.1:" + RunningNode.SensorPort + " 4660 3") { UseShellExecute = false, RedirectStandardOutput = true }))
                 {
                     node.WaitForLog("Status of Frame data... from 00004660");
                     Assert.Contains("Lead One:4", node.Log);
