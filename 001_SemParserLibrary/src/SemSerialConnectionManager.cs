@@ -102,7 +102,7 @@ namespace SemParserLibrary
                     this.OpenPort(port);
                 }
 
-                this.pollTimer.Change(Math.Max(this.PollFrequency, 100), Timeout.Infinite);
+                this.pollTimer.Change(this.PollFrequency, Timeout.Infinite);
             }
         }
 

@@ -120,7 +120,7 @@ namespace SemParserLibrary
                 }
 
                 string remote = client.Client.RemoteEndPoint.ToString();
-                SemStreamConnection connection = new SemStreamConnection(client.GetStream(), client, "TCP " + remote, remote);
+                SemStreamConnection connection = new SemStreamConnection(client.GetStream(), client, "WIRE/IWRAP " + remote, remote);
                 lock (this.connections)
                 {
                     if (this.connections.Count >= this.maxConnections)

@@ -202,7 +202,7 @@ namespace AssemblyLoader {
         private string BuildDiscoveryResponse() {
             StringBuilder sensors = new StringBuilder();
 
-            if (Environment.TickCount - lastSensorReadTick > 600000) {
+            if (cachedSensors == null || Environment.TickCount - lastSensorReadTick > 600000) {
                 cachedSensors = bluetoothServices.ReadSensorInformation(false);
                 sensors.Append(cachedSensors.Count);
                 foreach (LanratiaBluetoothSensorInfo sensor in cachedSensors) {

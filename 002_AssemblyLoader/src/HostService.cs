@@ -43,11 +43,11 @@ namespace AssemblyLoader
 		}
 		public static void Main(string[] args)
 		{
-			AssemblyResolver.RegisterAssemblyResolver();
 			HostService service = new HostService();
 			bool restartHostService = false;
 			// Registered before anything else so that failures during startup are logged too.
 			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(HostService.OnUnhandledException);
+			AssemblyResolver.RegisterAssemblyResolver();
 			SemParserLibrary.SemDevice.License.DeveloperName = StringTable.GetString(-121642652);
 			SemParserLibrary.SemDevice.License.LicenseCode = StringTable.GetString(-121642739);
 			EdnGateway.WriteLog(StringTable.GetString(-121642004) + DateTime.Now + StringTable.GetString(-121642104));

@@ -14,8 +14,6 @@ namespace SMServices
             // Must match the service name WindowsServiceInstaller installs.
             this.ServiceName = "EQSubjectManagementService";
             this.CanHandlePowerEvent = true;
-            this.CanShutdown = true;
-            this.CanStop = true;
         }
 
         public static void Main(string[] args)

@@ -331,6 +331,7 @@ namespace SMServices
         private void ConfigurationFileChanged(object sender, FileSystemEventArgs e)
         {
             string configFile = Path.Combine(SMController.DefaultConfigurationPath, "SystemConfig.Xml");
+            lock (_syncInfo)
             if (string.Compare(e.FullPath, configFile, true) == 0)
             {
                 FileInfo fileInfo = new FileInfo(e.FullPath);
@@ -343,6 +344,7 @@ namespace SMServices
 
                 // Waits for the writer to finish before the file is read again.
                 Thread.Sleep(1000);
+                _configLastModified = File.GetLastWriteTime(e.FullPath);
                 LogOutput("SERVICE CONFIGURATION CHANGED");
                 LogOutput((string)null);
                 // Shuts down the old service and host before building new ones so the same

@@ -1,4 +1,3 @@
-using System;
 using EDNLibrary;
 
 namespace EdnConfigurationUI
@@ -19,22 +18,22 @@ namespace EdnConfigurationUI
 
 		public SerialListenerInfo GetEDNSerialInfo(string applicationName)
 		{
-			return serialInfo ?? (serialInfo = Open(applicationName).GetSerialListenerInfo() ?? new SerialListenerInfo());
+			return serialInfo ?? (serialInfo = EDNConfigurationUtility.CreateInstance(applicationName).GetSerialListenerInfo());
 		}
 
 		public SerialListenerInfo GetEDNIWrapInfo(string applicationName)
 		{
-			return iwrapInfo ?? (iwrapInfo = Open(applicationName).GetIWrapListenerInfo() ?? new SerialListenerInfo());
+			return iwrapInfo ?? (iwrapInfo = EDNConfigurationUtility.CreateInstance(applicationName).GetIWrapListenerInfo());
 		}
 
 		public BluetoothListenerInfo GetEDNBluetoothInfo(string applicationName)
 		{
-			return bluetoothInfo ?? (bluetoothInfo = Open(applicationName).GetBluetoothListenerInfo() ?? new BluetoothListenerInfo());
+			return bluetoothInfo ?? (bluetoothInfo = EDNConfigurationUtility.CreateInstance(applicationName).GetBluetoothListenerInfo());
 		}
 
 		public AccessServerListenerInfo GetEDNAccessServerInfo(string applicationName)
 		{
-			return accessServerInfo ?? (accessServerInfo = Open(applicationName).GetAccessServerInfo() ?? new AccessServerListenerInfo());
+			return accessServerInfo ?? (accessServerInfo = EDNConfigurationUtility.CreateInstance(applicationName).GetAccessServerInfo());
 		}
 
 		/// <summary>
@@ -42,22 +41,11 @@ namespace EdnConfigurationUI
 		/// </summary>
 		public void SaveEDNConfiguration(string applicationName)
 		{
-			EDNConfigurationUtility configuration = Open(applicationName);
+			EDNConfigurationUtility configuration = EDNConfigurationUtility.CreateInstance(applicationName);
 			if (serialInfo != null) configuration.SetSerialListenerInfo(serialInfo);
 			if (iwrapInfo != null) configuration.SetIWrapListenerInfo(iwrapInfo);
 			if (bluetoothInfo != null) configuration.SetBluetoothListenerInfo(bluetoothInfo);
 			if (accessServerInfo != null) configuration.SetAccessServerInfo(accessServerInfo);
-		}
-
-		private static EDNConfigurationUtility Open(string applicationName)
-		{
-			EDNConfigurationUtility configuration = EDNConfigurationUtility.CreateInstance(applicationName);
-			if (configuration == null)
-			{
-				throw new InvalidOperationException("The EDN configuration cannot be read in " + EDNController.DefaultConfigurationPath);
-			}
-
-			return configuration;
 		}
 	}
 }

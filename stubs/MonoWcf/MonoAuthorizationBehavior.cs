@@ -3,7 +3,8 @@
 // RemoteEndpointMessageProperty. On Mono only, each operation first gets the caller's address from
 // Mono's HTTP request and then asks the ServiceAuthorizationManager; a refused call is not invoked.
 // Mono's listeners also leave an ambient transaction on the thread that opens the host: it is
-// cleared once the host is open.
+// cleared once the host is open. Mono never raises OperationContext.OperationCompleted: it is
+// raised when the reply is handed to the channel.
 using System;
 using System.Collections.ObjectModel;
 using System.Reflection;
@@ -15,7 +16,7 @@ using System.ServiceModel.Dispatcher;
 
 namespace SMServices
 {
-    internal sealed class MonoAuthorizationBehavior : IServiceBehavior
+    internal sealed class MonoAuthorizationBehavior : IServiceBehavior, IDispatchMessageInspector
     {
         public void AddBindingParameters(ServiceDescription description, ServiceHostBase host, Collection<ServiceEndpoint> endpoints, BindingParameterCollection parameters)
         {
@@ -34,6 +35,7 @@ namespace SMServices
             {
                 foreach (EndpointDispatcher endpoint in channel.Endpoints)
                 {
+                    endpoint.DispatchRuntime.MessageInspectors.Add(this);
                     foreach (DispatchOperation operation in endpoint.DispatchRuntime.Operations)
                     {
                         operation.Invoker = new AuthorizingInvoker(operation.Invoker, host.Authorization.ServiceAuthorizationManager);
@@ -44,6 +46,21 @@ namespace SMServices
 
         public void Validate(ServiceDescription description, ServiceHostBase host)
         {
+        }
+
+        public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+        {
+            return OperationContext.Current;
+        }
+
+        public void BeforeSendReply(ref Message reply, object correlationState)
+        {
+            FieldInfo field = typeof(OperationContext).GetField("OperationCompleted", BindingFlags.Instance | BindingFlags.NonPublic);
+            EventHandler completed = correlationState == null ? null : (EventHandler)field.GetValue(correlationState);
+            if (completed != null)
+            {
+                completed(correlationState, EventArgs.Empty);
+            }
         }
 
         private sealed class AuthorizingInvoker : IOperationInvoker

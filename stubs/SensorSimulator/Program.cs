@@ -1,5 +1,10 @@
-// Stand-in for a sensor, which is a device: plays one sensor in the ASCII wire format of
-// ../shared/DESIGN.md to the node's sensor TCP port or through a serial device.
+// Stand-in for a sensor, which is a device: plays one sensor to the node's sensor TCP port or
+// through a serial device. Wire format: ASCII, a command character and upper-case hex digits.
+// Sensor to node: '{' and '}' 3 digits each, the low and high 12 bits of the serial number;
+// 'S' 6 digits, the type word; 'F' 6 digits, firmware major (bits 12-23) and minor (bits 0-11);
+// 'T' 6 digits, session time in seconds; 'M' 6 digits, the mode echo; '#' 3 digits n, then n
+// samples each of ECG lead one, lead two and the belt sensor, 3 digits a sample (a data frame).
+// Node to sensor: 'm' 6 digits, operating mode; 't' 6 digits, calibration parameter.
 // Usage: SensorSimulator HOST:PORT|DEVICE-PATH [SERIAL-NUMBER] [SECONDS]
 namespace SensorSimulator
 {

@@ -90,7 +90,7 @@ namespace Program.Tests.Node
                 {
                     node.WaitForLog("Status of Frame data... from 00004660");
                     Assert.Contains("Lead One:4", node.Log);
-                    Assert.StartsWith("$WCR&3,N1,Ward node,N,Ward,00000000,00004660,", RunningNode.Ask("$WDS"));
+                    Assert.StartsWith("$WCR&3,N1,Ward node,N,Ward,127.0.0.1,00004660,", RunningNode.Ask("$WDS"));
                     sensor.WaitForExit();
                 }
 

@@ -22,6 +22,7 @@ namespace Program.Tests.SubjectManagement
                 Assert.Contains(">2</int>", service.Get("GetServiceVersion"));
                 Assert.Equal("2", service.Get("json/GetServiceVersion"));
                 Assert.Equal("\"SMS-TEST\"", service.Get("json/GetServerInstanceId"));
+                Assert.Empty(OperationContextRequestId._items);   // each request's user is let go once it is answered
             }
         }
 
