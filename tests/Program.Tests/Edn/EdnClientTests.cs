@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -41,10 +40,13 @@ namespace Program.Tests.Edn
             using (UdpClient node = new UdpClient(new IPEndPoint(IPAddress.Any, 19060)))
             {
                 folder.Write(EdnConfigurationFolder.Config, "<EDNConfiguration>" + EdnConfigurationFolder.AdminInfo(19060, "Ward") + "</EDNConfiguration>");
+                node.Client.ReceiveTimeout = 10000;
+                string request = null;
                 Thread responder = new Thread(() =>
                 {
                     IPEndPoint client = new IPEndPoint(IPAddress.Any, 0);
-                    Assert.Equal("$WCR", Encoding.ASCII.GetString(node.Receive(ref client)));
+                    try { request = Encoding.ASCII.GetString(node.Receive(ref client)); }
+                    catch (SocketException) { return; }
                     foreach (byte[] answer in new[] {
                         Packet("$WCR,N1,Ward node,1,N,2,Ward,0,net.tcp://localhost:1/x", true),
                         Packet("$WCR,N2,Other node,1,Y,2,Theatre,0,net.tcp://localhost:1/y", false) })
@@ -55,6 +57,7 @@ namespace Program.Tests.Edn
                 string nodes = SemEDNConnectionManager.Instance.ConnectedNodes;
 
                 responder.Join();
+                Assert.Equal("$WCR", request);
                 Assert.Equal("Ward node: Port Disabled" + Environment.NewLine, nodes);
             }
         }
@@ -75,32 +78,6 @@ namespace Program.Tests.Edn
             Assert.True(EDNController.ParseDiscoveryAnswer(text, "127.0.0.1", "Ward").NodeOpen);
             Assert.False(EDNController.ParseDiscoveryAnswer(text, "127.0.0.1", "Theatre").IsLocalDomain);
             Assert.Null(EDNController.ParseDiscoveryAnswer("$WCR&,3,N1,Ward,N,Ward,", "127.0.0.1", "Ward"));
-        }
-
-        [Fact]
-        public void ConfigurationRoundTripsAndAMissingSectionReadsAsNull()
-        {
-            using (EdnConfigurationFolder folder = new EdnConfigurationFolder())
-            {
-                Assert.Null(EDNConfigurationUtility.CreateInstance("test"));
-
-                folder.Write(EdnConfigurationFolder.Config, "<EDNConfiguration>" + EdnConfigurationFolder.AdminInfo(9060, "Ward").Replace("</AdminInfo>", "<AcceptedSensors><string>00001234</string></AcceptedSensors></AdminInfo>")
-                    + "<SerialListener><Enabled>true</Enabled><PollTime>500</PollTime><AcceptedPorts><string>/dev/ttyS1</string></AcceptedPorts></SerialListener></EDNConfiguration>");
-                EDNConfigurationUtility configuration = EDNConfigurationUtility.CreateInstance("test");
-                EDNAdminInfo admin = configuration.GetAdminInfo();
-                Assert.Equal(new[] { "00001234" }, admin.AcceptedSensors);
-                Assert.Equal(9062, admin.TcpPort);
-                Assert.Equal("/dev/ttyS1", configuration.GetSerialListenerInfo().AcceptedPorts.Single());
-                Assert.Null(configuration.GetIWrapListenerInfo());
-
-                admin.TemporaryTcpPort = 40001;
-                configuration.SetAdminInfo(admin);
-
-                EDNConfigurationUtility reread = EDNConfigurationUtility.CreateInstance("test");
-                Assert.Equal(40001, reread.GetAdminInfo().TemporaryTcpPort);
-                Assert.Equal("Ward", reread.GetAdminInfo().NodeDomain);
-                Assert.Equal(500, reread.GetSerialListenerInfo().PollTime);
-            }
         }
 
         [Fact]

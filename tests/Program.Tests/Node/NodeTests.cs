@@ -13,19 +13,21 @@ namespace Program.Tests.Node
 {
     /// <summary>
     /// An EDN node started as HostService starts it, on test ports, with its console captured.
+    /// Stop leaves the node answering discovery, so each node has a discovery port of its own.
     /// </summary>
     internal sealed class RunningNode : IDisposable
     {
-        public const int DiscoveryPort = 19160;
         public const int SensorPort = 19170;
+        private readonly int discoveryPort;
         private readonly EdnConfigurationFolder folder = new EdnConfigurationFolder();
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter output = new StringWriter();
         public readonly EdnGateway Gateway;
 
-        public RunningNode(int idleSeconds)
+        public RunningNode(int idleSeconds, int discoveryPort)
         {
-            folder.Write(EdnConfigurationFolder.Config, "<EDNConfiguration>" + EdnConfigurationFolder.AdminInfo(DiscoveryPort, "Ward").Replace("<IdleTimeOut>300", "<IdleTimeOut>" + idleSeconds)
+            this.discoveryPort = discoveryPort;
+            folder.Write(EdnConfigurationFolder.Config, "<EDNConfiguration>" + EdnConfigurationFolder.AdminInfo(discoveryPort, "Ward").Replace("<IdleTimeOut>300", "<IdleTimeOut>" + idleSeconds)
                 + "<AccessServerListener><Enabled>true</Enabled><TcpAddress>127.0.0.1</TcpAddress><TcpPort>" + SensorPort + "</TcpPort><MaxConnections>2</MaxConnections></AccessServerListener>"
                 + "<BluetoothListener><Enabled>true</Enabled></BluetoothListener><SerialListener><Enabled>true</Enabled><PollTime>1000</PollTime></SerialListener></EDNConfiguration>");
             folder.Write(EdnConfigurationFolder.Sensors, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../002_AssemblyLoader/config/EDNBTConnections.json")));
@@ -42,14 +44,14 @@ namespace Program.Tests.Node
             Assert.True(Log.Contains(text), Log);
         }
 
-        public static string Ask(string instruction)
+        public string Ask(string instruction)
         {
             using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
             {
                 client.EnableBroadcast = true;
                 client.Client.ReceiveTimeout = 5000;
                 byte[] request = Encoding.ASCII.GetBytes(instruction);
-                client.Send(request, request.Length, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort));
+                client.Send(request, request.Length, new IPEndPoint(IPAddress.Broadcast, discoveryPort));
                 IPEndPoint node = new IPEndPoint(IPAddress.Any, 0);
                 return Encoding.ASCII.GetString(EDNController.Unpack(client.Receive(ref node)));
             }
@@ -69,13 +71,13 @@ namespace Program.Tests.Node
         [Fact]
         public void AStartedNodeAnswersDiscoveryWithItsConfiguredSensors()
         {
-            using (RunningNode node = new RunningNode(300))
+            using (RunningNode node = new RunningNode(300, 19160))
             {
-                string answer = RunningNode.Ask("$WCR");
+                string answer = node.Ask("$WCR");
                 Assert.StartsWith("$WCR,N1,Ward node,", answer);
                 Assert.Contains(",N,2,Ward,2|(00:07:80:4B:2C:1D)Belt 1|(00:07:80:4B:2C:1E)Belt 2,", answer);
                 Assert.Contains("SemTcpConnectionManager: Listening on 127.0.0.1:" + RunningNode.SensorPort, node.Log);
-                Assert.Contains(",N,2,Ward,0,", RunningNode.Ask("$WCRUNABRIDGED"));   // the sensors are listed once each ten minutes
+                Assert.Contains(",N,2,Ward,0,", node.Ask("$WCRUNABRIDGED"));   // the sensors are listed once each ten minutes
             }
         }
 
@@ -83,19 +85,19 @@ namespace Program.Tests.Node
         [Fact]
         public void ASensorIsInTheConnectedSensorReportUntilItLeaves()
         {
-            using (RunningNode node = new RunningNode(300))
+            using (RunningNode node = new RunningNode(300, 19163))
             {
                 string simulator = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/SensorSimulator/bin/Debug/net48/SensorSimulator.exe"));
-                using (Process sensor = Process.Start(new ProcessStartInfo("mono", simulator + " 127.0.0.1:" + RunningNode.SensorPort + " 4660 3") { UseShellExecute = false, RedirectStandardOutput = true }))
+                using (Process sensor = Process.Start(new ProcessStartInfo("mono", simulator + " 127.0.0.1:" + RunningNode.SensorPort + " 4660") { UseShellExecute = false, RedirectStandardOutput = true }))
                 {
                     node.WaitForLog("Status of Frame data... from 00004660");
                     Assert.Contains("Lead One:4", node.Log);
-                    Assert.StartsWith("$WCR&3,N1,Ward node,N,Ward,127.0.0.1,00004660,", RunningNode.Ask("$WDS"));
-                    sensor.WaitForExit();
+                    Assert.StartsWith("$WCR&3,N1,Ward node,N,Ward,127.0.0.1,00004660,", node.Ask("$WDS"));
+                    sensor.Kill();
                 }
 
-                for (int wait = 0; wait < 50 && RunningNode.Ask("$WDS").Contains("00004660"); wait++) Thread.Sleep(100);
-                Assert.StartsWith("$WCR&3,N1,Ward node,N,Ward,,", RunningNode.Ask("$WDS"));
+                for (int wait = 0; wait < 50 && node.Ask("$WDS").Contains("00004660"); wait++) Thread.Sleep(100);
+                Assert.StartsWith("$WCR&3,N1,Ward node,N,Ward,,", node.Ask("$WDS"));
             }
         }
 
@@ -103,7 +105,7 @@ namespace Program.Tests.Node
         [Fact]
         public void WithoutAClientTheNodeGoesIdleAndStopsItsManagers()
         {
-            using (RunningNode node = new RunningNode(1))
+            using (RunningNode node = new RunningNode(1, 19166))
             {
                 node.WaitForLog("TCP socket service stopping");
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", RunningNode.SensorPort));

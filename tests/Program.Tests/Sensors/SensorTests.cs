@@ -18,11 +18,12 @@ namespace Program.Tests.Sensors
         public readonly BlockingCollection<string> Events = new BlockingCollection<string>();
         public SemDevice Device;
         private readonly Process simulator;
+        private readonly EventHandler<SemDeviceEventArgs> created;
 
         public SimulatedSensor(string target, string serial)
         {
             string sensorId = uint.Parse(serial).ToString("D8");
-            SemDeviceManager.Instance.DeviceCreated += (sender, e) =>
+            SemDeviceManager.Instance.DeviceCreated += created = (sender, e) =>
             {
                 if (e.Device.SensorId != sensorId) return;
                 Device = e.Device;
@@ -42,15 +43,9 @@ namespace Program.Tests.Sensors
             return item;
         }
 
-        public string NextLike(string prefix)
-        {
-            string item;
-            while (!(item = Next()).StartsWith(prefix)) { }
-            return item;
-        }
-
         public void Dispose()
         {
+            SemDeviceManager.Instance.DeviceCreated -= created;
             if (!simulator.HasExited) simulator.Kill();
         }
     }
@@ -78,7 +73,7 @@ namespace Program.Tests.Sensors
 
                     Assert.False(sensor.Device.IsEchoRequestProtocolEnabled);
                     sensor.Device.SetOperatingMode(SemOperatingModeType.GeneralPurpose2);
-                    sensor.NextLike("time");
+                    for (int wait = 0; wait < 100 && !sensor.Device.IsEchoRequestProtocolEnabled; wait++) Thread.Sleep(100);
                     Assert.True(sensor.Device.IsEchoRequestProtocolEnabled);   // the 'M' echo came back
                 }
             }
@@ -124,29 +119,37 @@ namespace Program.Tests.Sensors
             MemoryStream stream = new MemoryStream();
             SemDevice device = new SemDevice(new SemStreamConnection(stream, stream, "test", "test"), SemDeviceManager.Instance);
             int frames = 0;
-            SemDeviceManager.Instance.DeviceCreated += (s, e) => { if (e.Device == device) device.DataFramePacketReceived += (f, a) => frames++; };
+            EventHandler<SemDeviceEventArgs> created = (s, e) => { if (e.Device == device) device.DataFramePacketReceived += (f, a) => frames++; };
+            SemDeviceManager.Instance.DeviceCreated += created;
             Action<string> receive = text => device.Receive(Encoding.ASCII.GetBytes(text), 0, text.Length);
+            try
+            {
+                receive("\r\n?{A");                     // unknown bytes, then half a message
+                Assert.Null(device.SensorId);
+                receive("BC}1");
+                Assert.Null(device.SensorId);            // only the low half is in
+                receive("23");
+                Assert.Equal(((0x123 << 12) | 0xABC).ToString("D8"), device.SensorId);
 
-            receive("\r\n?{A");                     // unknown bytes, then half a message
-            Assert.Null(device.SensorId);
-            receive("BC}1");
-            Assert.Null(device.SensorId);            // only the low half is in
-            receive("23");
-            Assert.Equal(((0x123 << 12) | 0xABC).ToString("D8"), device.SensorId);
+                receive("Tzz0005T00000A#001");           // a malformed timer is skipped; a frame starts
+                Assert.Equal(10, device.SessionInformation.SessionTime.TotalSeconds);
+                Assert.Equal(0, frames);
+                receive("001002003x3");                  // the frame ends; 'x' and '3' are skipped
+                Assert.Equal(1, frames);
+                Assert.Equal(10, device.SummaryData.SessionTime.TotalSeconds);
 
-            receive("Tzz0005T00000A#001");           // a malformed timer is skipped; a frame starts
-            Assert.Equal(10, device.SessionInformation.SessionTime.TotalSeconds);
-            Assert.Equal(0, frames);
-            receive("001002003x3");                  // the frame ends; 'x' and '3' are skipped
-            Assert.Equal(1, frames);
-            Assert.Equal(10, device.SummaryData.SessionTime.TotalSeconds);
-
-            receive("F00200FS000088");
-            Assert.Equal(2, device.Firmware.MajorRelease);
-            Assert.False(device.SensorTypeVariantSafeFlag);
-            device.Stop();
-            Assert.Null(device.SensorId);
-            Assert.Equal(((0x123 << 12) | 0xABC).ToString("D8"), device.PreviousSensorId);
+                receive("F00200FS000088");
+                Assert.Equal(2, device.Firmware.MajorRelease);
+                Assert.False(device.SensorTypeVariantSafeFlag);
+                device.Stop();
+                Assert.Null(device.SensorId);
+                Assert.Equal(((0x123 << 12) | 0xABC).ToString("D8"), device.PreviousSensorId);
+            }
+            finally
+            {
+                SemDeviceManager.Instance.DeviceCreated -= created;
+                SemDeviceManager.Instance.Remove(device);
+            }
         }
 
         [Fact]
@@ -170,10 +173,10 @@ namespace Program.Tests.Sensors
         [Fact]
         public void ModeAndCalibrationCommandsAreReadAndEncoded()
         {
-            Assert.Equal("m000003", Encoding.ASCII.GetString(SemUtility.EncodeExtendedMessageData('m', (uint)SemOperatingModeType.GeneralPurpose2)));
+            Assert.Equal("m000003", Encoding.ASCII.GetString(SemUtility.EncodeExtendedMessageData('m', 0x1000003)));
             Assert.Equal("z123", Encoding.ASCII.GetString(SemUtility.EncodeMessageData('z', 0xF123)));
-            Assert.Equal(SemOperatingModeType.BatchMonitoring, SemOperatingModeTypeUtility.SemDataToEnumurationMember(Encoding.ASCII.GetBytes("m000004")));
-            Assert.Equal(SemCalibrationParameterType.Gain, SemCalibrationTypeUtility.SemDataToEnumerationMember(Encoding.ASCII.GetBytes("t000001")));
+            Assert.Equal(SemOperatingModeType.BatchMonitoring, SemOperatingModeTypeUtility.SemDataToEnumurationMember(SemUtility.EncodeExtendedMessageData('m', (uint)SemOperatingModeType.BatchMonitoring)));
+            Assert.Equal(SemCalibrationParameterType.Gain, SemCalibrationTypeUtility.SemDataToEnumerationMember(SemUtility.EncodeExtendedMessageData('t', (uint)SemCalibrationParameterType.Gain)));
             Assert.Throws<FormatException>(() => SemOperatingModeTypeUtility.SemDataToEnumurationMember(Encoding.ASCII.GetBytes("m01")));
         }
     }

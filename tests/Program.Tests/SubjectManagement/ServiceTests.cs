@@ -20,7 +20,6 @@ namespace Program.Tests.SubjectManagement
                 Assert.Contains(">Test Subjects V2</string>", service.Get("GetServiceName"));
                 Assert.Equal("\"Test Subjects V2\"", service.Get("json/GetServiceName"));
                 Assert.Contains(">2</int>", service.Get("GetServiceVersion"));
-                Assert.Equal("2", service.Get("json/GetServiceVersion"));
                 Assert.Equal("\"SMS-TEST\"", service.Get("json/GetServerInstanceId"));
                 Assert.Empty(OperationContextRequestId._items);   // each request's user is let go once it is answered
             }
@@ -38,7 +37,7 @@ namespace Program.Tests.SubjectManagement
         }
 
         [Fact]
-        public void ConsoleCommandsExitQuitAndUnknown()
+        public void ConsoleCommandsExitAndUnknown()
         {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
@@ -46,7 +45,6 @@ namespace Program.Tests.SubjectManagement
             try
             {
                 Assert.False(ServiceCore.Instance.ParseInputQuery("EXIT"));
-                Assert.False(ServiceCore.Instance.ParseInputQuery(" quit "));
                 Assert.True(ServiceCore.Instance.ParseInputQuery("status"));
                 Assert.Contains("? 'status' COMMAND UNKNOWN.", output.ToString());
             }

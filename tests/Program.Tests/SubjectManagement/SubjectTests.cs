@@ -3,14 +3,23 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading;
 using SMLibrary;
+using SMServices;
 using Xunit;
 
 namespace Program.Tests.SubjectManagement
 {
     public class SubjectTests
     {
+        private static readonly string Log = Path.Combine(SMController.DefaultConfigurationPath, "System Logs", "SMSLOG_" + DateTime.Now.ToString("yyyyMMdd") + ".TXT");
+
+        private static string LoggedSince(int length)
+        {
+            return File.ReadAllText(Log).Substring(length);
+        }
+
         private const string Alice = "{\"SubjectId\":\"S1\",\"Name\":\"Alice\",\"HeartRateAlertHighThreshold\":150,\"RespirationRateAlertLowThreshold\":8,\"MaxHR\":190,\"RestingHR\":60,"
             + "\"WeightInKilograms\":61.5,\"HeightInMetres\":1.7,\"MaleGender\":false,\"DateOfBirth\":\"\\/Date(631152000000)\\/\","
             + "\"Snapshots\":[{\"SnapshotDate\":\"\\/Date(1700000000000)\\/\",\"WeightInKilograms\":63}]}";
@@ -21,6 +30,7 @@ namespace Program.Tests.SubjectManagement
         {
             using (RunningService service = new RunningService())
             {
+                int logged = File.ReadAllText(Log).Length;
                 SubjectInfo created = service.Json<SubjectInfo>(HttpMethod.Post, "CreateSubject", Alice);
                 Assert.Contains("<Name>Alice</Name>", service.Get("GetSubject/S1"));
                 SubjectInfo read = service.Json<SubjectInfo>(HttpMethod.Get, "GetSubject/S1");
@@ -43,7 +53,7 @@ namespace Program.Tests.SubjectManagement
                 Assert.Null(service.Json<SubjectInfo>(HttpMethod.Get, "GetSubject/S1"));
                 Assert.Empty(service.Json<SensorAllocationInfoCollection>(HttpMethod.Get, "GetAssociationHistory/77/20000101/20991231"));
 
-                Assert.Contains("New subject record 'S1' has been created.", File.ReadAllText(Path.Combine(SMController.DefaultConfigurationPath, "System Logs", "SMSLOG_" + DateTime.Now.ToString("yyyyMMdd") + ".TXT")));
+                Assert.Contains("New subject record 'S1' has been created.", LoggedSince(logged));
             }
         }
 
@@ -119,26 +129,29 @@ namespace Program.Tests.SubjectManagement
         {
             using (RunningService service = new RunningService())
             {
-                string log = Path.Combine(SMController.DefaultConfigurationPath, "System Logs", "SMSLOG_" + DateTime.Now.ToString("yyyyMMdd") + ".TXT");
-                int logged = File.ReadAllText(log).Length;
+                int logged = File.ReadAllText(Log).Length;
                 service.WriteSettings("<EncryptData>true</EncryptData><MemoryCache>true</MemoryCache>");
-                for (int wait = 0; wait < 50 && !File.ReadAllText(log).Substring(logged).Contains("Bound endpoint"); wait++)
+                for (int wait = 0; wait < 50 && !LoggedSince(logged).Contains("Bound endpoint"); wait++)
                     Thread.Sleep(200);
-                Assert.Contains("Encryption=True, Cache=True", File.ReadAllText(log).Substring(logged));
+                Assert.Contains("Encryption=True, Cache=True", LoggedSince(logged));
 
                 service.Json<SubjectInfo>(HttpMethod.Post, "CreateSubject", Alice);
+                using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(SMController.DefaultConfigurationPath, "DataStore.sqldb")))
+                {
+                    connection.Open();
+                    string stored = (string)new System.Data.SQLite.SQLiteCommand("SELECT Name FROM Subject", connection).ExecuteScalar();
+                    Assert.False(string.IsNullOrEmpty(stored));
+                    Assert.NotEqual("Alice", stored);
+                }
+
                 service.Restart();
+                // a new process starts with no cache: what is read now comes from the database
+                ((System.Collections.IDictionary)typeof(RecordCache).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
                 SubjectInfo read = service.Json<SubjectInfo>(HttpMethod.Get, "GetSubject/S1");
                 Assert.Equal("Alice", read.Name);
                 Assert.Equal(false, read.MaleGender);
                 Assert.Equal(new DateTime(1990, 1, 1), read.DateOfBirth.Value.Date);
                 Assert.Equal("Alice", service.Json<SubjectInfoCollection>(HttpMethod.Get, "GetAllSubjects").Single().Name);
-
-                using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(SMController.DefaultConfigurationPath, "DataStore.sqldb")))
-                {
-                    connection.Open();
-                    Assert.NotEqual("Alice", new System.Data.SQLite.SQLiteCommand("SELECT Name FROM Subject", connection).ExecuteScalar());
-                }
             }
         }
     }
