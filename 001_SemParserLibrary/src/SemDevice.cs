@@ -268,7 +268,7 @@ namespace SemParserLibrary
                     break;
                 case 'S':
                     this.SensorTypeId = (int)(message.Value >> 6) & 0x3F;
-                    this.SensorTypeVariantId = (int)(message.Value >> 1) & 0x3E;
+                    this.SensorTypeVariantId = (int)(message.Value >> 1) & 0x1F;
                     this.SensorTypeVariantSafeFlag = (message.Value & 1) != 0;
                     break;
                 case 'F':

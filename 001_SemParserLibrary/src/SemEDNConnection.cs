@@ -342,7 +342,8 @@ namespace SemParserLibrary
 
             lock (this.synchronize)
             {
-                return this.ourManager.WriteControl(this.sensorInfo.SensorId, this.sensorLock.Value, dataToWrite);
+                Guid? key = this.sensorLock;
+                return key.HasValue && this.ourManager.WriteControl(this.sensorInfo.SensorId, key.Value, dataToWrite);
             }
         }
 
@@ -400,7 +401,7 @@ namespace SemParserLibrary
         /// <returns>True or False if released successfully.</returns>
         public bool DataStreamUnsubscribe()
         {
-            if (this.isClosed)
+            if (this.isClosed && !this.isDataStreamAcquired)
             {
                 return false;
             }
@@ -532,8 +533,15 @@ namespace SemParserLibrary
                             "====================================\r\nSENCING " + this.sensorInfo.SensorId + " RECEIVED " +
                             args.Data.Length + " Bytes: " + ASCIIEncoding.ASCII.GetString(args.Data, args.Offset, args.Count) + "\r\n====================================");
 
-                        // Execute the event
-                        dataEvent(this, args);
+                        // Execute the event; a subscriber's failure must not stop the queue
+                        try
+                        {
+                            dataEvent(this, args);
+                        }
+                        catch (Exception error)
+                        {
+                            DebugOutputFilter.Log(DebugOutputFilter.EDNConnection, "DataReceived handler failed: " + error.Message);
+                        }
                     }
                 }
 

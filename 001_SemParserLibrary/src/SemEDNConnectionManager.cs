@@ -172,7 +172,7 @@ namespace SemParserLibrary
             {
                 // Deserialize the summary information received from EDN
                 MemoryStream memStream = new MemoryStream(this.edn.GetSummaryInformation(sensorId));
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new SummaryInfoBinder() };
                 SemSummaryInfo summaryInformation = (SemSummaryInfo)formatter.Deserialize(memStream);
                 memStream.Close();
                 return summaryInformation;
@@ -324,6 +324,12 @@ namespace SemParserLibrary
             // Add it to our map to prevent re-connect
             lock (this.connections)
             {
+                if (this.connections.ContainsKey(info.SensorId))
+                {
+                    // Another thread created the sensor's connection meanwhile
+                    return null;
+                }
+
                 this.connections[info.SensorId] = created;
             }
 
@@ -432,6 +438,22 @@ namespace SemParserLibrary
             { 
                 Connection = connection 
             });
+        }
+
+        /// <summary>
+        /// Lets a summary received from a node be read only as a SemSummaryInfo, so its bytes make no other type.
+        /// </summary>
+        private sealed class SummaryInfoBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName != typeof(SemSummaryInfo).FullName)
+                {
+                    throw new System.Runtime.Serialization.SerializationException("Not a summary: " + typeName);
+                }
+
+                return typeof(SemSummaryInfo);
+            }
         }
     }
 }

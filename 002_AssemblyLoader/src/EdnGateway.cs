@@ -202,17 +202,17 @@ namespace AssemblyLoader {
         private string BuildDiscoveryResponse() {
             StringBuilder sensors = new StringBuilder();
 
+            // The configured sensors are read again at most once each ten minutes; every answer lists them.
             if (cachedSensors == null || Environment.TickCount - lastSensorReadTick > 600000) {
                 cachedSensors = bluetoothServices.ReadSensorInformation(false);
-                sensors.Append(cachedSensors.Count);
-                foreach (LanratiaBluetoothSensorInfo sensor in cachedSensors) {
-                    sensors.Append('|');
-                    sensors.Append(sensor.Address + sensor.Name);
-                }
-
                 lastSensorReadTick = Environment.TickCount;
-            } else
-                sensors.Append('0');
+            }
+
+            sensors.Append(cachedSensors.Count);
+            foreach (LanratiaBluetoothSensorInfo sensor in cachedSensors) {
+                sensors.Append('|');
+                sensors.Append(sensor.Address + sensor.Name);
+            }
 
 
             lock (syncRoot) {
@@ -575,7 +575,9 @@ namespace AssemblyLoader {
                         }
                     });
 
-                    OnSensorConnected(CreateSensorInfo(newDevice), newDevice);
+                    SensorInfo createdInfo = CreateSensorInfo(newDevice);
+                    if (createdInfo.SensorId != null)
+                        OnSensorConnected(createdInfo, newDevice);
                 });
 
                 StartStreamingService(configuration, adminInfo);
@@ -854,10 +856,10 @@ namespace AssemblyLoader {
                         }
 
 
-                        if ((connectionService.GetIdleTimeout() != -1 ? connectionService.GetIdleTimeout() : 0) != adminInfo.IdleTimeOut * 1000) {
+                        if ((connectionService.GetIdleTimeout() != -1 ? connectionService.GetIdleTimeout() : 0) != newAdminInfo.IdleTimeOut * 1000) {
                             WriteLog(StringTable.GetString(-121638193));
 
-                            connectionService.SetIdleTimeout(adminInfo.IdleTimeOut * 1000);
+                            connectionService.SetIdleTimeout(newAdminInfo.IdleTimeOut * 1000);
 
                         }
 
@@ -984,7 +986,8 @@ namespace AssemblyLoader {
 
                         bluetoothListenerInfo = newBluetoothInfo;
 
-                        SerialListenerInfo newIWrapInfo = configuration.GetIWrapListenerInfo();
+                        SerialListenerInfo newIWrapInfo = configuration.GetIWrapListenerInfo() ??
+                        new SerialListenerInfo(false, false, false, false, newSerialInfo.PollTime, newSerialInfo.PollRetryFrequency, newSerialInfo.AcceptedPorts, newSerialInfo.RejectedPorts);
                         if (newIWrapInfo.PollRetryFrequency != iwrapListenerInfo.PollRetryFrequency || newIWrapInfo.PollTime != iwrapListenerInfo.PollTime) {
                             WriteLog("Detected a change in EQOv5 listener settings. Update connection frequency settings.");
 
@@ -1077,7 +1080,8 @@ namespace AssemblyLoader {
 
                 WriteLog("Cleaning up serial communication objects");
 
-                diagnosticService.DisconnectAllCallbacks();
+                if (diagnosticService != null)
+                    diagnosticService.DisconnectAllCallbacks();
 
                 WriteLog("Attempting shut down of service instances");
                 connectionService.DisconnectAll();

@@ -19,7 +19,7 @@ namespace AssemblyLoader
 		{
 			this.ServiceName = StringTable.GetString(-121642657);
 			this.EventLog.Log = StringTable.GetString(-121642634);
-			this.CanHandlePowerEvent = false;
+			this.CanHandlePowerEvent = true;
 			this.CanHandleSessionChangeEvent = true;
 			this.CanPauseAndContinue = false;
 			this.CanShutdown = true;
@@ -140,6 +140,7 @@ namespace AssemblyLoader
 		protected override void OnShutdown()
 		{
 			base.OnShutdown();
+			this.gateway.Stop();
 		}
 		protected override void OnCustomCommand(int command)
 		{

@@ -196,7 +196,7 @@ namespace AssemblyLoader
 			// armed.
 			if(!isIdle && idleTimer != null)
 			{
-				idleTimer.Change(timeout, timeout);
+				idleTimer.Change(GetIdleTimeout(), GetIdleTimeout());
 			}
 		}
 
@@ -826,10 +826,10 @@ namespace AssemblyLoader
 				if ( sd.SensorTypeId.HasValue && sd.SensorTypeVariantId.HasValue )
 				{
 					// Packs the sensor type and variant into one 16-bit value. The type's low 6
-					// bits go to bits 6 to 11, and the variant, masked with 0x3E, is shifted left
-					// by one. The safe flag can then set bit 0. Example: type 2 and variant 4 give
+					// bits go to bits 6 to 11, and the variant's low 5 bits, masked with 0x1F, go to
+					// bits 1 to 5. The safe flag can then set bit 0. Example: type 2 and variant 4 give
 					// (2 << 6) | (4 << 1) = 128 | 8 = 136, or 137 when the safe flag is true.
-					UInt16 sensorType = (UInt16)((sd.SensorTypeId.Value & 0x3F) << 6 | (sd.SensorTypeVariantId.Value & 0x3E) << 1);
+					UInt16 sensorType = (UInt16)((sd.SensorTypeId.Value & 0x3F) << 6 | (sd.SensorTypeVariantId.Value & 0x1F) << 1);
 
 					if (sd.SensorTypeVariantSafeFlag.HasValue)
 					{
@@ -1146,7 +1146,8 @@ namespace AssemblyLoader
 		        return false;
 		    }
 		    
-		    return sensorLocks.ContainsKey(sensorId);
+		    lock (sensorLocks)
+		        return sensorLocks.ContainsKey(sensorId);
 		}
 
 		public bool Unlock(string sensorId, Guid lockKey)
@@ -1190,8 +1191,8 @@ namespace AssemblyLoader
 		        return false;
 		    }
 		    
-		    // Once registered, any plain lock on the sensor is dropped. In that case the method
-		    // returns at once and sends no broadcast.
+		    // Once registered, any plain lock on the sensor is dropped, and the other clients are
+		    // told the sensor is taken.
 		    if (aci.Register(sensorId))
 		    {
 				// force remove of lock on the server...
@@ -1201,7 +1202,6 @@ namespace AssemblyLoader
 					if (sensorLocks.ContainsKey(sensorId))
 					{
 						sensorLocks.Remove(sensorId);
-						return true;
 					}
 				}
 			
@@ -1409,9 +1409,12 @@ namespace AssemblyLoader
 			
 			// Clients that join while an inquiry is running are still answered by the running one.
 			// Sensors that are already cached are replayed to them straight away.
-			pendingInquiries.Add(new KeyValuePair<ClientSession, object>(info, userdata));
+			lock (pendingInquiries)
+				pendingInquiries.Add(new KeyValuePair<ClientSession, object>(info, userdata));
 
-			EDNLibrary.SensorInfo[] devices = discoveredSensors.ToArray();
+			EDNLibrary.SensorInfo[] devices;
+			lock (discoveredSensorsLock)
+				devices = discoveredSensors.ToArray();
 
 			Int32 devicesCount = devices.Length;
 		
@@ -1524,8 +1527,9 @@ namespace AssemblyLoader
 					EdnGateway.WriteLog("No IWs attached to server");
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				EdnGateway.WriteLog(e, "Inquiry failed");
 			}
 			// Runs even when discovery throws, so the count still drops and pending clients still
 			// get InquiryCompleted.
@@ -1553,7 +1557,10 @@ namespace AssemblyLoader
 				
 				if (sensor != null)
 				{
-					foreach (KeyValuePair<ClientSession, object> kvp in pendingInquiries.ToArray())
+					KeyValuePair<ClientSession, object>[] pending;
+					lock (pendingInquiries)
+						pending = pendingInquiries.ToArray();
+					foreach (KeyValuePair<ClientSession, object> kvp in pending)
 					{
 						try
 						{
@@ -1578,7 +1585,10 @@ namespace AssemblyLoader
 				EdnGateway.WriteLog("End Inquiry");
 				inquiryCount = 0;
 
-				foreach (KeyValuePair<ClientSession, object> kvp in pendingInquiries.ToArray())
+				KeyValuePair<ClientSession, object>[] pending;
+				lock (pendingInquiries)
+					pending = pendingInquiries.ToArray();
+				foreach (KeyValuePair<ClientSession, object> kvp in pending)
 				{
 					try
 					{
@@ -1588,7 +1598,8 @@ namespace AssemblyLoader
 					{
 						RemoveClient(kvp.Key);
 					}
-					pendingInquiries.Remove(kvp);
+					lock (pendingInquiries)
+						pendingInquiries.Remove(kvp);
 				}
 			}
 			else
@@ -1633,7 +1644,9 @@ namespace AssemblyLoader
 
 			if (sensor != null)
 			{
-				KeyValuePair<ClientSession, object>[] list = pendingInquiries.ToArray();
+				KeyValuePair<ClientSession, object>[] list;
+				lock (pendingInquiries)
+					list = pendingInquiries.ToArray();
 				failed = null;
 				foreach (KeyValuePair<ClientSession, object> kvp in list)
 				{
@@ -1656,7 +1669,8 @@ namespace AssemblyLoader
 					foreach (KeyValuePair<ClientSession, object> kvp in failed)
 					{
 						RemoveClient(kvp.Key);
-						pendingInquiries.Remove(kvp);
+						lock (pendingInquiries)
+							pendingInquiries.Remove(kvp);
 					}
 				}
 			}

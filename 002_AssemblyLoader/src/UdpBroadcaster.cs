@@ -74,9 +74,10 @@ namespace AssemblyLoader {
 
         public void CloseSocket() {
             // The lock is taken on the socket seen at entry, so a concurrent sender holding that
-            // object finishes before the field is cleared; a null socket makes Monitor.Enter
-            // throw.
+            // object finishes before the field is cleared; a null socket has nothing to close.
             Socket current = socket;
+            if (current == null)
+                return;
             bool lockTaken = false;
             try {
                 Monitor.Enter(current, ref lockTaken);

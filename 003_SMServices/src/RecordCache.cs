@@ -38,10 +38,8 @@ namespace SMServices
             {
                 var clientId = Utilities.CurrentUser.CurrentClientId;
 
-                if (_cache.ContainsKey(clientId))
-                {
-                    _cache[clientId].Clear();
-                }
+                // Dropping the bucket lets the next Init load the client's subjects again
+                _cache.Remove(clientId);
             }
         }
 
@@ -63,16 +61,19 @@ namespace SMServices
                         return false;
                     }
 
-                    _cache.Add(clientId, new Dictionary<string, SubjectInfo>());
+                    var subjects = new Dictionary<string, SubjectInfo>();
 
                     //first establish the complete list of subjects.
                     using (var dbContext = dal.CreateEFContext(true))
                     {
                         foreach (var subject in dbContext.Subjects)
                         {
-                            _cache[clientId][subject.SubjectId] = subject.CreateSubjectInfo();
+                            subjects[subject.SubjectId] = subject.CreateSubjectInfo();
                         }       
                     }              
+
+                    // Registered only once loaded, so a failed load is tried again by the next Init
+                    _cache.Add(clientId, subjects);
                 }
 
                 return true;

@@ -104,9 +104,10 @@ namespace SMServices
             // reported as BadClientException rather than a null context.
             if (File.Exists(DBRawPath)) // db path set somehow
             {
+                DataStoreEntities dse = null;
                 try
                 {
-                    var dse = new DataStoreEntities(EFConnectionString);
+                    dse = new DataStoreEntities(EFConnectionString);
                     if (longLivedConnection)
                     {
                         // The connection stays open for the context's lifetime; passing false
@@ -120,6 +121,7 @@ namespace SMServices
                 {
                     // Any failure to construct or open the context gives null, so callers must
                     // check for null as well as catch BadClientException.
+                    if (dse != null) dse.Dispose();
                     return null;
                 }
             }
@@ -551,10 +553,10 @@ namespace SMServices
 
         public long GetSchemaVersion(SQLiteConnection connection)
         {
-            SQLiteCommand sql_cmd = new SQLiteCommand("PRAGMA user_version", connection);
             // SQLite reports user_version as a 64-bit integer, which the cast relies on; a new
             // file reads as zero.
-            return (long) sql_cmd.ExecuteScalar();
+            using (SQLiteCommand sql_cmd = new SQLiteCommand("PRAGMA user_version", connection))
+                return (long) sql_cmd.ExecuteScalar();
         }
 
         public void SetSchemaVersion(SQLiteConnection connection, long schemaVersion = SCHEMA_VERSION)
@@ -564,14 +566,14 @@ namespace SMServices
 
         public int ExecuteNonQuery(SQLiteConnection conn, string sql)
         {
-            SQLiteCommand cmd = new SQLiteCommand(sql, conn);
-            return cmd.ExecuteNonQuery();
+            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
+                return cmd.ExecuteNonQuery();
         }
 
         public object ExecuteScalar(SQLiteConnection conn, string sql)
         {
-            SQLiteCommand cmd = new SQLiteCommand(sql, conn);
-            return cmd.ExecuteScalar();
+            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
+                return cmd.ExecuteScalar();
         }
 
         public SQLiteDataReader ExecuteQuery(SQLiteConnection conn, string sql)
@@ -648,8 +650,8 @@ namespace SMServices
                                 {
                                     var sql = GenerateCreateScript(tableInfo);
 
-                                    SQLiteCommand query = new SQLiteCommand(sql, conn);
-                                    query.ExecuteNonQuery();
+                                    using (SQLiteCommand query = new SQLiteCommand(sql, conn))
+                                        query.ExecuteNonQuery();
                                 }
 
                                 // CREATE TABLE IF NOT EXISTS leaves tables that already exist
@@ -665,8 +667,8 @@ namespace SMServices
 
                                     foreach (var sql in upgrades)
                                     {
-                                        SQLiteCommand query = new SQLiteCommand(sql, conn);
-                                        query.ExecuteNonQuery();
+                                        using (SQLiteCommand query = new SQLiteCommand(sql, conn))
+                                            query.ExecuteNonQuery();
                                     }
                                 }
 
@@ -687,6 +689,7 @@ namespace SMServices
                 catch (SQLiteException)
                 {
                     // db not usable
+                    status = DatabaseStatus.Failed;
                 }
             }
 

@@ -350,7 +350,10 @@ namespace SMServices
                 // Shuts down the old service and host before building new ones so the same
                 // addresses can be bound again.
                 _connectionService.Shutdown();
-                if (_hostConnections != null)
+                // A host that failed to open is faulted: Close would throw, Abort releases it.
+                if (_hostConnections != null && _hostConnections.State == CommunicationState.Faulted)
+                    _hostConnections.Abort();
+                else if (_hostConnections != null)
                     _hostConnections.Close();
                 StartServiceHost();
             }

@@ -152,7 +152,7 @@ namespace SMServices
 
                 // Distinct keeps a duplicated sensor from failing the count comparison. The query
                 // is lazy, so it runs once for the comparison and again for AddRange.
-                var updatedList = target.AssociationInfo.Where(x => x.InclusiveStart <= endAlloc).Select(x => x.SensorNumber).Distinct();
+                var updatedList = (target.AssociationInfo ?? new SensorAllocationInfoCollection()).Where(x => x.InclusiveStart <= endAlloc).Select(x => x.SensorNumber).Distinct();
 
                 if (ScrambledEquals(updatedList, target.CurrentSensorAssociation))
                 {
@@ -425,7 +425,7 @@ namespace SMServices
                 // if it doesn't match, the result is null.
                 var f = s.Length == 8 ? "yyyyMMdd" : "yyyyMMddHHmmss";
 
-                if (DateTime.TryParseExact(s, f, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out i))
+                if (DateTime.TryParseExact(s, f, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out i))
                 {
                     return i;
                 }

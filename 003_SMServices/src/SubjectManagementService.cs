@@ -183,10 +183,12 @@ namespace SMServices
         /// Returns what changed since the snapshot held under correlationkey. "new", null, blank or
         /// an unknown key all start a fresh snapshot: the result has the Init flag, every subject
         /// is in NewItems, and a newly generated key is returned. A known key keeps its value and
-        /// returns only created, updated and deleted subjects. Any exception returns null.
+        /// returns only created, updated and deleted subjects. Any exception returns null and an error status.
         /// </summary>
         public SubjectInfoUpdatedCollection GetAllUpdatedSubjects(String correlationkey)
         {
+            // Polls run one at a time, as the snapshots are a plain Dictionary shared by all callers.
+            lock (_correlationCache)
             try
             {
                 // "new" is treated the same as having no key, so the client is given a fresh
@@ -350,8 +352,9 @@ namespace SMServices
 
                 return results;
             }
-            catch
+            catch (Exception ex)
             {
+                WebUtils.SetResponseError(ex);
                 return null;
             }
         }

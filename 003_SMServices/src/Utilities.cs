@@ -353,8 +353,9 @@ namespace SMServices
 
         public static void SetResponseError(Exception ex)
         {
-            // The message includes only the first inner exception, and ex must not be null.
-            SetResponseError("Service Failure: " + ex.Message + (ex.InnerException != null ? ("\r\n" + ex.InnerException.Message) : ""));
+            // The message includes only the first inner exception, and ex must not be null. A status
+            // description is one line, so the messages are joined by a space.
+            SetResponseError("Service Failure: " + ex.Message + (ex.InnerException != null ? (" " + ex.InnerException.Message) : ""));
         }
 
         public static void SetResponseError(string message)

@@ -35,17 +35,18 @@ namespace Restart_Lanratia_Services
         {
             try
             {
-                ServiceController theService = new ServiceController(_serviceName);                
+                using (ServiceController theService = new ServiceController(_serviceName))
+                {
+                    TimeSpan width = TimeSpan.FromMilliseconds(_serviceStateTimeOut);
 
-                TimeSpan width = TimeSpan.FromMilliseconds(_serviceStateTimeOut);
+                    // The action runs before waiting; Start or Stop throws if the service is already
+                    // in that state, so the call prints [FAILED] rather than [OK].
+                    serviceAction(theService);
 
-                // The action runs before waiting; Start or Stop throws if the service is already
-                // in that state, so the call prints [FAILED] rather than [OK].
-                serviceAction(theService);
-
-                // Throws a timeout exception after 15 seconds, which the catch below reports as a
-                // failure.
-                theService.WaitForStatus(theStatus, width);
+                    // Throws a timeout exception after 15 seconds, which the catch below reports as a
+                    // failure.
+                    theService.WaitForStatus(theStatus, width);
+                }
             }
             catch
             {
@@ -91,9 +92,8 @@ namespace Restart_Lanratia_Services
         {
             try
             {
-                ServiceController theService = new ServiceController(_serviceName);
-
-                return (theService.Status==ServiceControllerStatus.Running);
+                using (ServiceController theService = new ServiceController(_serviceName))
+                    return (theService.Status==ServiceControllerStatus.Running);
 
             }
             catch

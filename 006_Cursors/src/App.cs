@@ -282,7 +282,7 @@ namespace Cursors
 										accessServers.Add(serverSerial, new Dictionary<string, string>());
 									}
 
-									accessServers[serverSerial].Add(sensorName, sensorAddress);
+									accessServers[serverSerial][sensorName] = sensorAddress;
 								}
 							}
 
@@ -387,14 +387,11 @@ namespace Cursors
 									{
 										if (System.Net.IPAddress.TryParse(option, out System.Net.IPAddress parsedOption))
 										{
-											for (int index = 0; index < option.Length; index++)
+											// The option and the server address agree up to the first differing
+											// character, or up to the end of the shorter of the two.
+											for (int index = 0; index <= option.Length; index++)
 											{
-												if (serverAddress.Length <= index)
-												{
-													break;
-												}
-
-												if (serverAddress[index] != option[index])
+												if (index == option.Length || serverAddress.Length <= index || serverAddress[index] != option[index])
 												{
 													if (index <= bestMatch)
 													{

@@ -93,5 +93,22 @@ namespace Program.Tests.Edn
             connection.Close();
             Assert.False(connection.Write("m000001"));
         }
+
+        [Fact]
+        public void DataKeepsComingAfterASubscriberFails()
+        {
+            SemEDNConnection connection = new SemEDNConnection(SemEDNConnectionManager.Instance, new SensorInfo { SensorId = "00009998" }, "route");
+            int calls = 0;
+            ManualResetEvent second = new ManualResetEvent(false);
+            connection.DataReceived += (sender, e) =>
+            {
+                if (Interlocked.Increment(ref calls) == 1) throw new InvalidOperationException("subscriber failed");
+                second.Set();
+            };
+
+            connection.EnqueueData(new byte[] { 1 }, 0, 1);
+            connection.EnqueueData(new byte[] { 2 }, 0, 1);
+            Assert.True(second.WaitOne(10000));
+        }
     }
 }

@@ -77,7 +77,12 @@ namespace Program.Tests.Node
                 Assert.StartsWith("$WCR,N1,Ward node,", answer);
                 Assert.Contains(",N,2,Ward,2|(00:07:80:4B:2C:1D)Belt 1|(00:07:80:4B:2C:1E)Belt 2,", answer);
                 Assert.Contains("SemTcpConnectionManager: Listening on 127.0.0.1:" + RunningNode.SensorPort, node.Log);
-                Assert.Contains(",N,2,Ward,0,", node.Ask("$WCRUNABRIDGED"));   // the sensors are listed once each ten minutes
+                Assert.Contains(",N,2,Ward,2|(00:07:80:4B:2C:1D)Belt 1|(00:07:80:4B:2C:1E)Belt 2,", node.Ask("$WCRUNABRIDGED"));   // every answer lists them
+                Assert.True(node.Gateway.Stop());   // without a diagnostics endpoint the stop still closes the services
+
+                UdpBroadcaster closed = new UdpBroadcaster(0, 0, null, false, false);
+                closed.CloseSocket();
+                closed.Dispose();                    // a closed socket is not closed again
             }
         }
 

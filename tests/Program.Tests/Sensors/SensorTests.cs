@@ -138,8 +138,10 @@ namespace Program.Tests.Sensors
                 Assert.Equal(1, frames);
                 Assert.Equal(10, device.SummaryData.SessionTime.TotalSeconds);
 
-                receive("F00200FS000088");
+                receive("F00200FS00008A");              // type 2, variant 5
                 Assert.Equal(2, device.Firmware.MajorRelease);
+                Assert.Equal(2, device.SensorTypeId);
+                Assert.Equal(5, device.SensorTypeVariantId);
                 Assert.False(device.SensorTypeVariantSafeFlag);
                 device.Stop();
                 Assert.Null(device.SensorId);

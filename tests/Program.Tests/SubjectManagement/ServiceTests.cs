@@ -37,6 +37,27 @@ namespace Program.Tests.SubjectManagement
         }
 
         [Fact]
+        public void ADatabaseThatCannotBeUpgradedIsReportedFailed()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                // a version 1 database without the tables that the upgrade alters
+                using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + file))
+                {
+                    connection.Open();
+                    using (var command = new System.Data.SQLite.SQLiteCommand("PRAGMA user_version=1", connection)) command.ExecuteNonQuery();
+                }
+                long version;
+                Assert.Equal(SQLiteDatabase.DatabaseStatus.Failed, new SQLiteDatabase().InitDatabase(file, out version));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void ConsoleCommandsExitAndUnknown()
         {
             TextWriter console = Console.Out;

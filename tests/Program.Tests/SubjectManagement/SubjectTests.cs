@@ -122,6 +122,27 @@ namespace Program.Tests.SubjectManagement
             }
         }
 
+        [Fact]
+        public void BirthDatesKeepTheirDayWestOfUtcAndASubjectWithoutAssociationsHasNoSensors()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal("19900101", "19900101".MakeDate().Value.ToString("yyyyMMdd"));   // as it is stored again
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+
+            SubjectInfo subject = new SubjectInfo { SubjectId = "S9", CurrentSensorAssociation = new System.Collections.Generic.List<string> { "00000077" } };
+            Assert.True(subject.RefreshAssociations());
+            Assert.Empty(subject.CurrentSensorAssociation);
+        }
+
         // The jobs: with EncryptData and MemoryCache on (a settings change restarts the host) the
         // answers are the same and names are stored scrambled; the data outlives a restart.
         [Fact]
