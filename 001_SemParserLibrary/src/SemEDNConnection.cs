@@ -76,7 +76,7 @@ namespace SemParserLibrary
         {
             if (informationRouter == null)
             {
-                throw new System.ArgumentNullException("swinformationRouterApi");
+                throw new System.ArgumentNullException("informationRouter");
             }
 
             this.route = route;
@@ -186,7 +186,7 @@ namespace SemParserLibrary
         /// <summary>
         /// Adds handler to event for any new data received
         /// </summary>
-        /// <param name="value">Event handler of sizwriter to receive event.  Receiver must call Read to access data.</param>
+        /// <param name="value">Event handler of the subscriber to receive event.  Receiver must call Read to access data.</param>
         private void AddEvent(EventHandler<SemDataReceivedEventArgs> value)
         {
             EventHandler<SemDataReceivedEventArgs> prevHandler = this.dataReceivedEvent;

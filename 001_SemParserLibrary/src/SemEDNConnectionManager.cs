@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using SemParserLibrary;
 using System.IO;
 
 namespace SemParserLibrary
@@ -294,8 +293,6 @@ namespace SemParserLibrary
         /// <returns>ISemConnection instance on success</returns>
         private SemEDNConnection CreateConnection(SensorInfo info)
         {
-            SemEDNConnection created = null;
-
             lock (this.connections)
             {
                 if (this.connections.ContainsKey(info.SensorId))
@@ -316,7 +313,7 @@ namespace SemParserLibrary
             DebugOutputFilter.Log(DebugOutputFilter.EDNConnection, "Creating connection to " + info.SensorId);
 
             // We don't have an existing connection...create it
-            created = new SemEDNConnection(this, info, route);
+            SemEDNConnection created = new SemEDNConnection(this, info, route);
 
             // Hook connection closure
             created.ConnectionClosed += new EventHandler(SourceConnectionClosing);
