@@ -65,14 +65,12 @@ namespace AssemblyLoader
 
         internal static Assembly LoadAssembly(string name)
         {
-            var asm = ResolveOrLoad(name);
-            return asm;
+            return ResolveOrLoad(name);
         }
 
         private static Assembly OnAssemblyResolve(object sender, ResolveEventArgs args)
         {
-            var asm = ResolveOrLoad(args.Name);
-            return asm;
+            return ResolveOrLoad(args.Name);
         }
 
         /// <summary>
@@ -86,8 +84,7 @@ namespace AssemblyLoader
             // the version, so a request for any version matches the same bundled entry.
             var spec = new AssemblyNameSpec(fullname.ToUpperInvariant());
 
-            EmbeddedResources.ResourceEntry entry;
-            entry = null;
+            EmbeddedResources.ResourceEntry entry = null;
 
             var encodedName = Convert.ToBase64String(Encoding.UTF8.GetBytes(spec.ToDisplayName(false)));
             // Only the first matching entry is used; any later duplicates for the same name are
@@ -158,7 +155,7 @@ namespace AssemblyLoader
             // built. A zero-length key would make the key schedule divide by zero.
             var rc4Key = StringTable.GetString(-121635857);
             var key = Convert.FromBase64String(rc4Key);
-            BlobValidator.qr(key);
+            BlobValidator.CheckKey(key);
 
             var rc4 = new Rc4Cipher(key);
 
@@ -271,12 +268,12 @@ namespace AssemblyLoader
                     var file = list[i + 1];
                     // Text before '|' holds flag letters: 'a' marks the data for DecryptResource
                     // and 'c' forces loading from disk.
-                    var type = file.IndexOf('|');
-                    if (type >= 0)
+                    var separator = file.IndexOf('|');
+                    if (separator >= 0)
                     {
-                        var flags = file.Substring(0, type);
-                        file = file.Substring(type + 1);
-                        candidate.IsCompressed = flags.IndexOf('a') != -1;
+                        var flags = file.Substring(0, separator);
+                        file = file.Substring(separator + 1);
+                        candidate.IsEncrypted = flags.IndexOf('a') != -1;
                         candidate.LoadsFromFile = flags.IndexOf('c') != -1;
                     }
                     candidate.ResourceName = file;
@@ -298,7 +295,7 @@ namespace AssemblyLoader
                 stream.Read(data, 0, length);
                 stream.Dispose();
 
-                if (candidate.IsCompressed)
+                if (candidate.IsEncrypted)
                     data = DecryptResource(data);
 
                 return data;
@@ -348,25 +345,24 @@ namespace AssemblyLoader
 
             internal static void CleanupExtractedFile(string fileName, bool isTemporary)
             {
-                bool ok;
-                ok = false;
+                bool fileDeleted = false;
 
                 try
                 {
                     File.Delete(fileName);
-                    ok = true;
+                    fileDeleted = true;
                 }
                 catch
                 {
                 }
 
                 var folder = Path.GetDirectoryName(fileName);
-                var delete = false;
+                var folderDeleted = false;
                 try
                 {
                     // Directory.Delete without recursion succeeds only when the folder is empty.
                     Directory.Delete(folder);
-                    delete = true;
+                    folderDeleted = true;
                 }
                 catch
                 {
@@ -375,7 +371,7 @@ namespace AssemblyLoader
                 // Whatever could not be removed now is left for the reboot-time delete.
                 if (isTemporary)
                 {
-                    if (!ok)
+                    if (!fileDeleted)
                         try
                         {
                             MoveFileEx(fileName, null, 4);
@@ -384,7 +380,7 @@ namespace AssemblyLoader
                         {
                         }
 
-                    if (!delete)
+                    if (!folderDeleted)
                         try
                         {
                             MoveFileEx(folder, null, 4);
@@ -415,7 +411,7 @@ namespace AssemblyLoader
                 }
 
                 public string ResourceName;
-                public bool IsCompressed;
+                public bool IsEncrypted;
                 public bool IsReserved;
                 public bool LoadsFromFile;
                 public bool HasExtraFlag;

@@ -5,7 +5,7 @@ namespace AssemblyLoader {
     /// Checks a resource key before a cipher is built from it.
     /// </summary>
     internal static class BlobValidator {
-        public static void qr(byte[] key) {
+        public static void CheckKey(byte[] key) {
             if (key == null || key.Length == 0) {
                 throw new ArgumentException("The resource key is empty.", "key");
             }

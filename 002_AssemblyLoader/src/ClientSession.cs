@@ -15,14 +15,14 @@ namespace AssemblyLoader
 		private RemoteEndpointMessageProperty remoteEndpoint;
 		private string name;
 		private bool enabled;
-		private SensorLogger context;
+		private SensorLogger logger;
 		/// <summary>
 		/// Shared across all sessions. Lock on this dictionary before any read or write.
 		/// </summary>
 		private static Dictionary<string, ClientSession> sessions = new Dictionary<string, ClientSession>();
 		public ClientSession()
 		{
-			this.SetContext(new SensorLogger(this));
+			this.SetLogger(new SensorLogger(this));
 		}
 		public ISemEDNConnectionServiceCallback GetCallback()
 		{
@@ -56,13 +56,13 @@ namespace AssemblyLoader
 		{
 			this.enabled = value;
 		}
-		public SensorLogger GetContext()
+		public SensorLogger GetLogger()
 		{
-			return this.context;
+			return this.logger;
 		}
-		private void SetContext(SensorLogger value)
+		private void SetLogger(SensorLogger value)
 		{
-			this.context = value;
+			this.logger = value;
 		}
 		public static ClientSession GetSession(string key)
 		{

@@ -12,8 +12,7 @@ namespace AssemblyLoader
     /// lock on the list.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public sealed class DiagnosticService :
-        EDNLibrary.ISemEDNDiagnosticService
+    public sealed class DiagnosticService : ISemEDNDiagnosticService
     {
         private List<ISemEDNDiagnosticServiceCallback> callbacks;
         private Timer keepAliveTimer;
@@ -39,10 +38,10 @@ namespace AssemblyLoader
                 // A copy is iterated because removing from callbacks while enumerating it would
                 // throw. RemoveCallback re-enters the same monitor, and Monitor allows re-entry on
                 // one thread.
-                var list2 = new List<ISemEDNDiagnosticServiceCallback>();
+                var copy = new List<ISemEDNDiagnosticServiceCallback>();
                 foreach (var item in callbacks)
-                    list2.Add(item);
-                foreach (var item in list2)
+                    copy.Add(item);
+                foreach (var item in copy)
                     RemoveCallback(item);
             }
         }
@@ -67,15 +66,11 @@ namespace AssemblyLoader
 
         private void ExecuteBroadcast(Action<ISemEDNDiagnosticServiceCallback> action)
         {
-            var list = callbacks;
-            bool @lock = false;
-
-            try
+            lock (callbacks)
             {
-                Monitor.Enter(list, ref @lock);
                 // A client whose call throws is collected here and removed after the loop, which
                 // drops clients that have gone away.
-                var list2 = new List<ISemEDNDiagnosticServiceCallback>();
+                var failed = new List<ISemEDNDiagnosticServiceCallback>();
                 foreach (var item in callbacks)
                     if (item != null)
                         try
@@ -84,15 +79,11 @@ namespace AssemblyLoader
                         }
                         catch (Exception)
                         {
-                            list2.Add(item);
+                            failed.Add(item);
                         }
 
-                foreach (var item in list2)
+                foreach (var item in failed)
                     RemoveCallback(item);
-            }
-            finally
-            {
-                if (@lock) Monitor.Exit(list);
             }
         }
 
@@ -117,16 +108,9 @@ namespace AssemblyLoader
 
         private void RemoveCallback(ISemEDNDiagnosticServiceCallback callback)
         {
-            var list = callbacks;
-            bool @lock = false;
-            try
+            lock (callbacks)
             {
-                Monitor.Enter(list, ref @lock);
                 callbacks.Remove(callback);
-            }
-            finally
-            {
-                if (@lock) Monitor.Exit(list);
             }
         }
 

@@ -90,7 +90,7 @@ namespace AssemblyLoader {
 
                 default:
                     if (command == StringTable.GetString(-121640458) || command == StringTable.GetString(-121640454)) {
-                        StopConnectionService();
+                        DumpConnectionServiceState();
                     } else if (command == StringTable.GetString(-121640469) || command == StringTable.GetString(-121640546)) {
                         Console.WriteLine("[EDN] Running Server STP Tests Only");
                         keepRunning = false;
@@ -112,7 +112,7 @@ namespace AssemblyLoader {
         }
 
 
-        internal void StopConnectionService() {
+        internal void DumpConnectionServiceState() {
             connectionService.DumpState();
         }
 
@@ -134,11 +134,7 @@ namespace AssemblyLoader {
             if (string.IsNullOrWhiteSpace(message))
                 return;
 
-            string prefix = "[EDNPRC]";
-            DateTime now = DateTime.Now;
-            string stamp = prefix + now.ToString(".mmssfff") + "]";
-
-            prefix = stamp;
+            string prefix = "[EDNPRC]" + DateTime.Now.ToString(".mmssfff") + "]";
 
             GetInstance().PublishLog(message);
 
@@ -292,7 +288,7 @@ namespace AssemblyLoader {
 
         #region Interface Implementation
 
-        public bool Start2() {
+        public bool Start() {
             try {
                 bool clearLog = true;
 
@@ -424,11 +420,11 @@ namespace AssemblyLoader {
                 if (serialListenerInfo.AllowWiredConnections)
                     connectionTypes |= SerialConnectionType.WireSerial;
 
-                serialManager = new SemSerialConnectionManager((int)serialListenerInfo.PollTime, connectionTypes, SemConnectionAcceptancePolicy.AcceptAll);
+                serialManager = new SemSerialConnectionManager(serialListenerInfo.PollTime, connectionTypes, SemConnectionAcceptancePolicy.AcceptAll);
                 serialManager.LogHandler = this;
                 serialManager.StatusUpdated += OnConnectionDiagnostics;
 
-                serialManager.PollRetryFrequency = (int)serialListenerInfo.PollRetryFrequency;
+                serialManager.PollRetryFrequency = serialListenerInfo.PollRetryFrequency;
 
                 if (serialListenerInfo.AcceptedPorts != null && serialListenerInfo.AcceptedPorts.Count > 0)
                     serialManager.AcceptedPorts.AddRange(serialListenerInfo.AcceptedPorts.ToArray());
@@ -440,7 +436,7 @@ namespace AssemblyLoader {
                 WriteLog("EQOv4 TCP Manager is " + (accessServerInfo.Enabled ? "Enabled" : "Disabled") + "]");
 
                 // Create the node-TCP connection manager.
-                tcpManager = new SemTcpConnectionManager(accessServerInfo.TcpAddress, accessServerInfo.TcpPort, (int)accessServerInfo.MaxConnections);
+                tcpManager = new SemTcpConnectionManager(accessServerInfo.TcpAddress, accessServerInfo.TcpPort, accessServerInfo.MaxConnections);
                 tcpManager.LogHandler = this;
                 tcpManager.StatusUpdated += OnConnectionDiagnostics;
 
@@ -450,10 +446,10 @@ namespace AssemblyLoader {
 
                 iwrapManager.PrepopulateBluetoothFriendlyNames(sensors.ToDictionary(item => item.AddressNoBrackets, item => item.Name));
 
-                iwrapManager.PollFrequency = (int)iwrapListenerInfo.PollTime;
+                iwrapManager.PollFrequency = iwrapListenerInfo.PollTime;
                 iwrapManager.DefaultAcceptancePolicy = SemConnectionAcceptancePolicy.Default;
                 iwrapManager.LogHandler = this;
-                iwrapManager.PollRetryFrequency = (int)iwrapListenerInfo.PollRetryFrequency;
+                iwrapManager.PollRetryFrequency = iwrapListenerInfo.PollRetryFrequency;
 
                 if (iwrapListenerInfo.AcceptedPorts != null && iwrapListenerInfo.AcceptedPorts.Count > 0)
                     iwrapManager.AcceptedPorts.AddRange(iwrapListenerInfo.AcceptedPorts.ToArray());
@@ -655,12 +651,10 @@ namespace AssemblyLoader {
 
         private void StartStreamingService(EDNConfigurationUtility configuration, EDNAdminInfo admin) {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-            binding.ListenBacklog = (int)admin.MaxConnections;
+            binding.ListenBacklog = admin.MaxConnections;
 
             try {
-                int tick = Environment.TickCount;
-
-                discoveryToken = tick.ToString();
+                discoveryToken = Environment.TickCount.ToString();
                 WriteLog(StringTable.GetString(-121638705) + discoveryToken);
 
                 WriteLog("Setting up the tcp streaming wire");
@@ -674,7 +668,7 @@ namespace AssemblyLoader {
                 streamHost = new ServiceHost(connectionService);
 
                 ServiceThrottlingBehavior throttling = new ServiceThrottlingBehavior();
-                throttling.MaxConcurrentCalls = (int)admin.MaxConnections;
+                throttling.MaxConcurrentCalls = admin.MaxConnections;
                 throttling.MaxConcurrentInstances = 10;
                 throttling.MaxConcurrentSessions = 10;
 
@@ -885,7 +879,7 @@ namespace AssemblyLoader {
                         if (newAccessServerInfo.MaxConnections != accessServerInfo.MaxConnections || newAccessServerInfo.TcpAddress.ToString() != accessServerInfo.TcpAddress.ToString() || newAccessServerInfo.TcpPort != accessServerInfo.TcpPort) {
                             WriteLog("Detected a change in access server settings. Resetting access server listener.");
                             tcpManager.Stop();
-                            tcpManager.ResetTcpServer(newAccessServerInfo.TcpAddress, newAccessServerInfo.TcpPort, (int)newAccessServerInfo.MaxConnections);
+                            tcpManager.ResetTcpServer(newAccessServerInfo.TcpAddress, newAccessServerInfo.TcpPort, newAccessServerInfo.MaxConnections);
                             restartTcp = accessServerInfo.Enabled;
                         }
 
@@ -935,8 +929,8 @@ namespace AssemblyLoader {
                         if (newSerialInfo.PollRetryFrequency != serialListenerInfo.PollRetryFrequency || newSerialInfo.PollTime != serialListenerInfo.PollTime) {
                             WriteLog("Detected a change in serial listener settings. Update connection frequency settings.");
 
-                            serialManager.PollFrequency = (int)newSerialInfo.PollTime;
-                            serialManager.PollRetryFrequency = (int)newSerialInfo.PollRetryFrequency;
+                            serialManager.PollFrequency = newSerialInfo.PollTime;
+                            serialManager.PollRetryFrequency = newSerialInfo.PollRetryFrequency;
                         }
 
                         if (newSerialInfo.AcceptedPorts.Count != serialListenerInfo.AcceptedPorts.Count || newSerialInfo.AcceptedPorts.Union(serialManager.AcceptedPorts).Count() != newSerialInfo.AcceptedPorts.Count) {
@@ -991,8 +985,8 @@ namespace AssemblyLoader {
                         if (newIWrapInfo.PollRetryFrequency != iwrapListenerInfo.PollRetryFrequency || newIWrapInfo.PollTime != iwrapListenerInfo.PollTime) {
                             WriteLog("Detected a change in EQOv5 listener settings. Update connection frequency settings.");
 
-                            iwrapManager.PollFrequency = (int)newIWrapInfo.PollTime;
-                            iwrapManager.PollRetryFrequency = (int)newIWrapInfo.PollRetryFrequency;
+                            iwrapManager.PollFrequency = newIWrapInfo.PollTime;
+                            iwrapManager.PollRetryFrequency = newIWrapInfo.PollRetryFrequency;
                         }
 
                         if (newIWrapInfo.AcceptedPorts.Count != iwrapListenerInfo.AcceptedPorts.Count || newIWrapInfo.AcceptedPorts.Union(iwrapManager.AcceptedPorts).Count() != newIWrapInfo.AcceptedPorts.Count) {

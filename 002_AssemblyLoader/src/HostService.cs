@@ -122,7 +122,7 @@ namespace AssemblyLoader
 			// A fresh gateway instance is used on every start, so no state carries over from a
 			// previous start.
 			this.gateway = EdnGateway.ResetInstance();
-			this.gateway.Start2();
+			this.gateway.Start();
 		}
 		protected override void OnStop()
 		{

@@ -54,9 +54,9 @@ namespace AssemblyLoader
 		private object discoveredSensorsLock;
 		#endregion
 
-		public SemConnectionService(EDNLibrary.EDNAdminInfo a)
+		public SemConnectionService(EDNLibrary.EDNAdminInfo admin)
 		{
-			this.adminInfo = a;
+			this.adminInfo = admin;
 
 			callbacks = new List<ISemEDNConnectionServiceCallback>();
 			telemetrySubscriptions = new Dictionary<string, List<ISemEDNConnectionServiceCallback>>();
@@ -87,9 +87,9 @@ namespace AssemblyLoader
 			// The configuration is in seconds and the timers take milliseconds. Example: 300
 			// becomes 300000. Zero or a negative value disables the idle timeout, as shown in
 			// GetIdleTimeout.
-			this.idleTimeout = a.IdleTimeOut * 1000;
+			this.idleTimeout = admin.IdleTimeOut * 1000;
 			
-			if(a.IdleOnStartUp)
+			if(admin.IdleOnStartUp)
 			{
 				EdnGateway.WriteLog("Entering idle mode at startup");
 				isIdle = true;
@@ -104,7 +104,7 @@ namespace AssemblyLoader
 			}
 
 
-			EdnGateway.WriteLog("Idle Timeout set to " + a.IdleTimeOut + " seconds.");
+			EdnGateway.WriteLog("Idle Timeout set to " + admin.IdleTimeOut + " seconds.");
 			isShuttingDown = false;
 		}
 
@@ -226,9 +226,7 @@ namespace AssemblyLoader
 			// Stops the timer first so it fires only once per idle period. It is re-armed only
 			// when the last client leaves.
 			idleTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            List<ISemEDNConnectionServiceCallback> lock0 = callbacks;
-
-            lock (lock0)
+            lock (callbacks)
             {
                 // A client may have connected after the timer fired, in which case idle mode is
                 // not entered.
@@ -299,9 +297,7 @@ namespace AssemblyLoader
 					{
 						ClientSession info;
 						
-						List<ISemEDNConnectionServiceCallback> lock0 = callbacks;
-
-						lock (lock0)
+						lock (callbacks)
 						{
 							List<ClientSession> removals = new List<ClientSession>();
 
@@ -347,9 +343,7 @@ namespace AssemblyLoader
 				{
 					List<ISemEDNConnectionServiceCallback> subscribers = null;
 
-					Dictionary<string, List<ISemEDNConnectionServiceCallback>> lock0 = telemetrySubscriptions;
-
-					lock (lock0)
+					lock (telemetrySubscriptions)
 					{
 						if (telemetrySubscriptions.ContainsKey(selector))
 						{
@@ -386,7 +380,7 @@ namespace AssemblyLoader
 
 						foreach (ClientSession item in removals)
 						{
-							lock (lock0)
+							lock (telemetrySubscriptions)
 							{
 								if (telemetrySubscriptions.ContainsKey(selector))
 								{
@@ -412,20 +406,18 @@ namespace AssemblyLoader
 			}
 		}
 
-		private void RemoveClient(ClientSession AccessConnectionInfo)
+		private void RemoveClient(ClientSession session)
 		{
-			EdnGateway.WriteLog(AccessConnectionInfo + " disconnected.");
+			EdnGateway.WriteLog(session + " disconnected.");
 			
-			AccessConnectionInfo.RemoveSessionsOfThis();
+			session.RemoveSessionsOfThis();
 
-			RemoveLocks(AccessConnectionInfo.GetCallback());
+			RemoveLocks(session.GetCallback());
 
-			List<ISemEDNConnectionServiceCallback> lock0 = callbacks;
-
-			lock (lock0)
+			lock (callbacks)
 			{
 				// When the last client leaves, the idle countdown starts again.
-				callbacks.Remove(AccessConnectionInfo.GetCallback());
+				callbacks.Remove(session.GetCallback());
 
 				if (callbacks.Count == 0)
 				{
@@ -433,26 +425,22 @@ namespace AssemblyLoader
 				}
 			}
 
-			Dictionary<string, List<ISemEDNConnectionServiceCallback>> lock1 = telemetrySubscriptions;
-
-			lock (lock1)
+			lock (telemetrySubscriptions)
 			{
 				foreach (KeyValuePair<string, List<ISemEDNConnectionServiceCallback>> pair in telemetrySubscriptions)
 				{
-					pair.Value.Remove(AccessConnectionInfo.GetCallback());
+					pair.Value.Remove(session.GetCallback());
 				}
 			}
 
-			Dictionary<ISemEDNConnectionServiceCallback, ClientSession> lock2 = sessions;
-
-			lock (lock2)
+			lock (sessions)
 			{
 				// The session's log file is closed only if the session is still registered, so
 				// removing the same client twice closes it once.
-				if (sessions.ContainsKey(AccessConnectionInfo.GetCallback()))
+				if (sessions.ContainsKey(session.GetCallback()))
 				{
-					AccessConnectionInfo.GetContext().CloseLogFile();
-					sessions.Remove(AccessConnectionInfo.GetCallback());
+					session.GetLogger().CloseLogFile();
+					sessions.Remove(session.GetCallback());
 				}
 			}
 		}
@@ -477,9 +465,7 @@ namespace AssemblyLoader
 			{
 				return null;
 			}
-			Dictionary<ISemEDNConnectionServiceCallback, ClientSession> lock0 = sessions;
-			
-			lock(lock0)
+			lock (sessions)
 			{
 				if(sessions.ContainsKey(callback))
 				{
@@ -508,9 +494,7 @@ namespace AssemblyLoader
 
 		private void RemoveLocks(ISemEDNConnectionServiceCallback callback)
 		{
-			Dictionary<string, LockEntry> lock0 = sensorLocks;
-
-			lock (lock0)
+			lock (sensorLocks)
 			{
 				List<string> keysToRemove = new List<string>();
 
@@ -532,8 +516,7 @@ namespace AssemblyLoader
 		#region helper function
 		private bool HasSubscribersAtSensor(String selector, ISemEDNConnectionServiceCallback testSubject)
 		{
-			Dictionary<string, List<ISemEDNConnectionServiceCallback>> lock0 = telemetrySubscriptions;
-			lock (lock0)
+			lock (telemetrySubscriptions)
 			{
 				if (telemetrySubscriptions.ContainsKey(selector))
 				{
@@ -551,10 +534,10 @@ namespace AssemblyLoader
         #region sensor notifications
 		public void NotifyDataFrame(EDNLibrary.SensorInfo info, byte[] buffer, int offset, int length)
 		{
-			SendToSubscribers(BroadcastScope.ModelBeingID, info.SensorId, delegate(ClientSession info1)
+			SendToSubscribers(BroadcastScope.ModelBeingID, info.SensorId, delegate(ClientSession subscriber)
 			{
-				info1.GetContext().LogSensorData(info, buffer, offset, length);
-				info1.GetCallback().DataFrameReceived(info, buffer, offset, length);
+				subscriber.GetLogger().LogSensorData(info, buffer, offset, length);
+				subscriber.GetCallback().DataFrameReceived(info, buffer, offset, length);
 			});
 		}
 
@@ -566,7 +549,7 @@ namespace AssemblyLoader
 				// control data through this path.
 				if (!HasSubscribersAtSensor(sensor.SensorId, info.GetCallback()))
 				{
-					info.GetContext().LogSensorData(sensor, buffer, offset, length);
+					info.GetLogger().LogSensorData(sensor, buffer, offset, length);
 					info.GetCallback().ControlDataReceived(sensor, buffer, offset, length);
 				}
 			});
@@ -576,8 +559,7 @@ namespace AssemblyLoader
 		{
 			Send((ClientSession info) =>
 			{
-				Dictionary<string, LockEntry> lock0 = sensorLocks;
-				lock (lock0)
+				lock (sensorLocks)
 				{
 					// This runs once for each client. Removing a key that is already gone has no
 					// effect, so the lock is cleared whether or not anyone holds it.
@@ -656,9 +638,7 @@ namespace AssemblyLoader
 				// An empty or whitespace key in the configuration accepts any key, including null.
 				if (string.IsNullOrWhiteSpace(adminInfo.ConnectionKey) || key == adminInfo.ConnectionKey)
 				{
-					List<ISemEDNConnectionServiceCallback> lock0 = callbacks;
-
-					lock (lock0)
+					lock (callbacks)
 					{
 						EdnGateway.WriteLog(info + " connected.");
 						
@@ -676,11 +656,9 @@ namespace AssemblyLoader
 						}
 					}
 
-					Dictionary<ISemEDNConnectionServiceCallback, ClientSession> lock1 = sessions;
-
-					lock (lock1)
+					lock (sessions)
 					{
-						info.GetContext().OpenLogFile();
+						info.GetLogger().OpenLogFile();
 						sessions[cb] = info;
 					}
 
@@ -712,9 +690,7 @@ namespace AssemblyLoader
 				// RemoveClient already drops every subscription for this channel.
 				RemoveClient(info);
 
-				Dictionary<string, List<ISemEDNConnectionServiceCallback>> lock0 = telemetrySubscriptions;
-
-				lock (lock0)
+				lock (telemetrySubscriptions)
 				{
 					foreach (KeyValuePair<string, List<ISemEDNConnectionServiceCallback>> pair in telemetrySubscriptions)
 					{
@@ -757,49 +733,49 @@ namespace AssemblyLoader
             {
                 return;
             }
-            ClientSession aci = ResolveCurrentContext();
+            ClientSession session = ResolveCurrentContext();
             
-            if(! IsSensorAllowed(sensorId, aci))
+            if(! IsSensorAllowed(sensorId, session))
             {
                 return;
             }
            
-            if (aci != null)
+            if (session != null)
 			{
 				ThreadPool.QueueUserWorkItem(delegate(Object stateObj)
 				{
 					try
 					{
-						SemDevice sd = deviceManager.GetDeviceBySensorId(sensorId, false);
+						SemDevice device = deviceManager.GetDeviceBySensorId(sensorId, false);
 
-						if (sd != null)
+						if (device != null)
 						{
-							if (sd.ConnectionState == SemDeviceConnectionState.Connected)
+							if (device.ConnectionState == SemDeviceConnectionState.Connected)
 							{
-								EDNLibrary.SensorInfo info = EdnGateway.GetInstance().CreateSensorInfo(sd);
+								EDNLibrary.SensorInfo info = EdnGateway.GetInstance().CreateSensorInfo(device);
 								if (info.SensorId != null)
 								{
-									String connectionChange = String.Empty;
+									String firmwareSuffix = String.Empty;
 									// The firmware suffix is added only when both version parts
 									// are known. Example: 2 and 15 give ",f:2.15".
-									if (sd.Firmware.MajorRelease != null && sd.Firmware.MinorBuild != null)
-										connectionChange = String.Format(",f:{0:D}.{1:D}", sd.Firmware.MajorRelease, sd.Firmware.MinorBuild);
+									if (device.Firmware.MajorRelease != null && device.Firmware.MinorBuild != null)
+										firmwareSuffix = String.Format(",f:{0:D}.{1:D}", device.Firmware.MajorRelease, device.Firmware.MinorBuild);
 
 									// The message is the session's DT metadata, then the encoded
 									// type and serial, then the optional firmware suffix.
-									String guid = sd.SessionInformation.CreateDTMetaMessage() + EncodeSerialNumber(info) + connectionChange;
+									String message = device.SessionInformation.CreateDTMetaMessage() + EncodeSerialNumber(info) + firmwareSuffix;
 
 									byte[] buf;
 
 									try
 									{
-										buf = Encoding.ASCII.GetBytes(guid);
-										aci.GetContext().LogSensorData(info, buf, 0, buf.Length);
-										aci.GetCallback().ControlDataReceived(info, buf, 0, buf.Length);
+										buf = Encoding.ASCII.GetBytes(message);
+										session.GetLogger().LogSensorData(info, buf, 0, buf.Length);
+										session.GetCallback().ControlDataReceived(info, buf, 0, buf.Length);
 									}
 									catch
 									{
-										RemoveClient(aci);
+										RemoveClient(session);
 									}
 								}
 							}
@@ -818,22 +794,22 @@ namespace AssemblyLoader
 			if (info == null || info.SensorId == null)
 				return String.Empty;
 
-			SemDevice sd = deviceManager.GetDeviceBySensorId(info.SensorId, false);
+			SemDevice device = deviceManager.GetDeviceBySensorId(info.SensorId, false);
 			string sensorInformation = String.Empty;
 
-			if (sd != null)
+			if (device != null)
 			{
-				if ( sd.SensorTypeId.HasValue && sd.SensorTypeVariantId.HasValue )
+				if ( device.SensorTypeId.HasValue && device.SensorTypeVariantId.HasValue )
 				{
 					// Packs the sensor type and variant into one 16-bit value. The type's low 6
 					// bits go to bits 6 to 11, and the variant's low 5 bits, masked with 0x1F, go to
 					// bits 1 to 5. The safe flag can then set bit 0. Example: type 2 and variant 4 give
 					// (2 << 6) | (4 << 1) = 128 | 8 = 136, or 137 when the safe flag is true.
-					UInt16 sensorType = (UInt16)((sd.SensorTypeId.Value & 0x3F) << 6 | (sd.SensorTypeVariantId.Value & 0x1F) << 1);
+					UInt16 sensorType = (UInt16)((device.SensorTypeId.Value & 0x3F) << 6 | (device.SensorTypeVariantId.Value & 0x1F) << 1);
 
-					if (sd.SensorTypeVariantSafeFlag.HasValue)
+					if (device.SensorTypeVariantSafeFlag.HasValue)
 					{
-						if ( sd.SensorTypeVariantSafeFlag.Value ) 
+						if ( device.SensorTypeVariantSafeFlag.Value ) 
 							sensorType |= 1;
 					}
 
@@ -862,29 +838,29 @@ namespace AssemblyLoader
             {
                 return;
             }
-            ClientSession aci = ResolveCurrentContext();
-			if (aci != null)
+            ClientSession session = ResolveCurrentContext();
+			if (session != null)
 			{
 				ThreadPool.QueueUserWorkItem(delegate(Object stateObj)
 				{
 					try
 					{
-						foreach (SemDevice sd in deviceManager.ConnectedDevices)
+						foreach (SemDevice device in deviceManager.ConnectedDevices)
 						{
-							if (sd.ConnectionState == SemDeviceConnectionState.Connected)
+							if (device.ConnectionState == SemDeviceConnectionState.Connected)
 							{
-								EDNLibrary.SensorInfo info = EdnGateway.GetInstance().CreateSensorInfo(sd);
+								EDNLibrary.SensorInfo info = EdnGateway.GetInstance().CreateSensorInfo(device);
 								if (info.SensorId != null)
 								{
-									if (IsSensorAllowed(info.SensorId, aci))
+									if (IsSensorAllowed(info.SensorId, session))
 									{
 										try
 										{
-											aci.GetCallback().SensorConnected(info);
+											session.GetCallback().SensorConnected(info);
 										}
 										catch
 										{
-											RemoveClient(aci);
+											RemoveClient(session);
 										}
 									}
 								}
@@ -904,9 +880,9 @@ namespace AssemblyLoader
 			return IsSensorAllowed(selector, null);
 		}
 		
-		private bool IsSensorAllowed(String selector, ClientSession aci)
+		private bool IsSensorAllowed(String selector, ClientSession session)
 		{
-			ClientSession info = aci;
+			ClientSession info = session;
 			
 			if(info == null)
 			{
@@ -933,14 +909,14 @@ namespace AssemblyLoader
 		    int reportRate = 0;
 		    
 			Boolean servicedMode = false;
-			ClientSession aci = ResolveCurrentContext();
+			ClientSession session = ResolveCurrentContext();
 			
-			if (aci == null)
+			if (session == null)
 			{
 				return;
 			}
 			
-			if(! IsSensorAllowed(sensorId, aci))
+			if(! IsSensorAllowed(sensorId, session))
 			{
 				return;
 			}
@@ -956,7 +932,7 @@ namespace AssemblyLoader
 				}
 			}
 
-			aci.GetContext().LogRawData(sensorId, buffer, 0, buffer.Length);
+			session.GetLogger().LogRawData(sensorId, buffer, 0, buffer.Length);
 
 			try
 			{
@@ -982,11 +958,11 @@ namespace AssemblyLoader
 
                 ThreadPool.QueueUserWorkItem(delegate(Object stateObj)
                 {
-                    SemDevice sd = deviceManager.GetDeviceBySensorId(sensorId, false);
+                    SemDevice device = deviceManager.GetDeviceBySensorId(sensorId, false);
 
-                    EDNLibrary.SensorInfo info = EdnGateway.GetInstance().CreateSensorInfo(sd);
+                    EDNLibrary.SensorInfo info = EdnGateway.GetInstance().CreateSensorInfo(device);
 
-                    if (sd != null)
+                    if (device != null)
                     {
                         if (info.SensorId != null)
                         {
@@ -996,7 +972,7 @@ namespace AssemblyLoader
                             // echo protocol.
                             if (servicedMode)
                             {
-                                if (sd.IsEchoRequestProtocolEnabled)
+                                if (device.IsEchoRequestProtocolEnabled)
                                 {
                                     response = SemUtility.EncodeExtendedMessageData('M', (UInt32)servicedType);
                                 }
@@ -1008,22 +984,22 @@ namespace AssemblyLoader
                             {
                                 if (!servicedMode)
                                 {
-                                    sd.Write(buffer);
+                                    device.Write(buffer);
                                 }
                                 else
                                 {
                                     Console.Write("Proxy Mode : " + servicedType);
-                                    sd.SetOperatingMode(servicedType);
+                                    device.SetOperatingMode(servicedType);
                                     if (response != null)
                                     {
                                         try
                                         {
-                                            aci.GetContext().LogSensorData(info, response, 0, response.Length);
-                                            aci.GetCallback().ControlDataReceived(info, response, 0, response.Length);
+                                            session.GetLogger().LogSensorData(info, response, 0, response.Length);
+                                            session.GetCallback().ControlDataReceived(info, response, 0, response.Length);
                                         }
                                         catch
                                         {
-                                            RemoveClient(aci);
+                                            RemoveClient(session);
                                         }
                                     }
 
@@ -1033,7 +1009,7 @@ namespace AssemblyLoader
                                     // real-time clock.
                                     if (servicedType == SemOperatingModeType.GeneralPurpose2)
                                     {
-                                        sd.InvalidateRTC();
+                                        device.InvalidateRTC();
                                     }
                                 }
                             }
@@ -1044,7 +1020,7 @@ namespace AssemblyLoader
                                 // echo.
                                 Console.Write("Batch Mode : " + servicedType);
 
-                                int[] modeArray = sd.GetOperatingModeArray(servicedType);
+                                int[] modeArray = device.GetOperatingModeArray(servicedType);
 
                                 Boolean wasSent = false;
 
@@ -1068,14 +1044,14 @@ namespace AssemblyLoader
 
                                         Byte[] batchData = dataList.ToArray();
 
-                                        aci.GetContext().LogSensorData(info, batchData, 0, batchData.Length);
-                                        aci.GetCallback().ControlDataReceived(info, batchData, 0, batchData.Length);
+                                        session.GetLogger().LogSensorData(info, batchData, 0, batchData.Length);
+                                        session.GetCallback().ControlDataReceived(info, batchData, 0, batchData.Length);
 
                                         wasSent = true;
                                     }
                                     catch
                                     {
-                                        RemoveClient(aci);
+                                        RemoveClient(session);
                                     }
 
                                     Console.WriteLine(" OK ");
@@ -1087,12 +1063,12 @@ namespace AssemblyLoader
                                     {
                                         try
                                         {
-                                            aci.GetContext().LogSensorData(info, response, 0, response.Length);
-                                            aci.GetCallback().ControlDataReceived(info, response, 0, response.Length);
+                                            session.GetLogger().LogSensorData(info, response, 0, response.Length);
+                                            session.GetCallback().ControlDataReceived(info, response, 0, response.Length);
                                         }
                                         catch
                                         {
-                                            RemoveClient(aci);
+                                            RemoveClient(session);
                                         }
 
                                         Console.WriteLine("Batch Mode Rolling back : OK ");
@@ -1113,9 +1089,9 @@ namespace AssemblyLoader
 		        return null;
 		    }
 		    
-		    ClientSession aci = ResolveCurrentContext();
+		    ClientSession session = ResolveCurrentContext();
 		
-		    if(! IsSensorAllowed(sensorId, aci))
+		    if(! IsSensorAllowed(sensorId, session))
 		    {
 		        return null;
 		    }
@@ -1131,7 +1107,7 @@ namespace AssemblyLoader
 
                 LockEntry newLock = new LockEntry();
                 newLock.LockKey = Guid.NewGuid();
-                newLock.Owner = aci.GetCallback();
+                newLock.Owner = session.GetCallback();
 
                 sensorLocks[sensorId] = newLock;
                 
@@ -1157,9 +1133,7 @@ namespace AssemblyLoader
 				return false;
 			}
 
-			Dictionary<string, LockEntry> lock0 = sensorLocks;
-
-			lock (lock0)
+			lock (sensorLocks)
 			{
 				if (sensorLocks.ContainsKey(sensorId) && sensorLocks[sensorId].LockKey == lockKey)
 				{
@@ -1178,9 +1152,9 @@ namespace AssemblyLoader
 		        return false;
 		    }
 		    
-		    ClientSession aci = ResolveCurrentContext();
+		    ClientSession session = ResolveCurrentContext();
 		    
-		    if(aci == null)
+		    if(session == null)
 		    {
 		        return false;
 		    }
@@ -1193,7 +1167,7 @@ namespace AssemblyLoader
 		    
 		    // Once registered, any plain lock on the sensor is dropped, and the other clients are
 		    // told the sensor is taken.
-		    if (aci.Register(sensorId))
+		    if (session.Register(sensorId))
 		    {
 				// force remove of lock on the server...
 
@@ -1207,11 +1181,11 @@ namespace AssemblyLoader
 			
 		        ThreadPool.QueueUserWorkItem(delegate(Object stateObj)
             	{
-				    SemDevice sd = deviceManager.GetDeviceBySensorId(sensorId, false);
+				    SemDevice device = deviceManager.GetDeviceBySensorId(sensorId, false);
 		
-				    if(sd != null)
+				    if(device != null)
 				    {
-					    EDNLibrary.SensorInfo sensor = EdnGateway.GetInstance().CreateSensorInfo(sd);
+					    EDNLibrary.SensorInfo sensor = EdnGateway.GetInstance().CreateSensorInfo(device);
 
 					    if (sensor.SensorId != null)
 					    {
@@ -1238,22 +1212,22 @@ namespace AssemblyLoader
 		        return false;
 		    }
 		    
-		    ClientSession aci = ResolveCurrentContext();
+		    ClientSession session = ResolveCurrentContext();
 		    
-		    if(aci == null)
+		    if(session == null)
 		    {
 		        return false;
 		    }
 		    
-		    if(aci.Unregister(sensorId))
+		    if(session.Unregister(sensorId))
 		    {
 			    ThreadPool.QueueUserWorkItem(delegate(Object stateObj)
 			    {
-				    SemDevice sd = deviceManager.GetDeviceBySensorId(sensorId, false);
+				    SemDevice device = deviceManager.GetDeviceBySensorId(sensorId, false);
 		
-				    if(sd != null)
+				    if(device != null)
 				    {
-					    EDNLibrary.SensorInfo sensor = EdnGateway.GetInstance().CreateSensorInfo(sd);
+					    EDNLibrary.SensorInfo sensor = EdnGateway.GetInstance().CreateSensorInfo(device);
 
 					    if (sensor.SensorId != null)
 					    {
@@ -1298,26 +1272,26 @@ namespace AssemblyLoader
 				return null;
 			}
 
-			SemDevice dev = deviceManager.GetDeviceBySensorId(sensorId, false);
+			SemDevice device = deviceManager.GetDeviceBySensorId(sensorId, false);
 
-			if (dev != null && dev.ConnectionState == SemDeviceConnectionState.Connected)
+			if (device != null && device.ConnectionState == SemDeviceConnectionState.Connected)
 			{
-				SemParserLibrary.SemSummaryInfo info = dev.SummaryData;
+				SemParserLibrary.SemSummaryInfo info = device.SummaryData;
 
 				if (info != null)
 				{
 					// The summary is serialized with BinaryFormatter and then compressed. Clients
 					// must reverse both steps, and their SemSummaryInfo type must match.
-					MemoryStream str = new MemoryStream();
+					MemoryStream stream = new MemoryStream();
 					BinaryFormatter formatter = new BinaryFormatter();
 
-					formatter.Serialize(str, info);
+					formatter.Serialize(stream, info);
 
-					byte[] buf = str.ToArray();
+					byte[] buf = stream.ToArray();
 
-					CompressedPacket adbuffer = new CompressedPacket(buf, buf.Length);
+					CompressedPacket packet = new CompressedPacket(buf, buf.Length);
 
-					return adbuffer.GetData();
+					return packet.GetData();
 				}
 			}
 		
@@ -1331,35 +1305,33 @@ namespace AssemblyLoader
 		        return;
 		    }
 		    
-		    ClientSession aci = ResolveCurrentContext();
+		    ClientSession session = ResolveCurrentContext();
 		    
-		    if(aci == null)
+		    if(session == null)
 		    {
 		        return;
 		    }
 		    
-		    if(! IsSensorAllowed(sensorId, aci))
+		    if(! IsSensorAllowed(sensorId, session))
 		    {
 		        return;
 		    }
 		    
-		    Dictionary<string, List<ISemEDNConnectionServiceCallback>> lock0 = telemetrySubscriptions;
-
-			lock (lock0)
+			lock (telemetrySubscriptions)
 			{
 				if (telemetrySubscriptions.ContainsKey(sensorId))
 				{
 					List<ISemEDNConnectionServiceCallback> list = telemetrySubscriptions[sensorId];
 					// Subscribing twice to the same sensor has no effect.
-					if (!list.Contains(aci.GetCallback()))
+					if (!list.Contains(session.GetCallback()))
 					{
-						list.Add(aci.GetCallback());
+						list.Add(session.GetCallback());
 					}
 				}
 				else
 				{
 					List<ISemEDNConnectionServiceCallback> list = new List<ISemEDNConnectionServiceCallback>();
-					list.Add(aci.GetCallback());
+					list.Add(session.GetCallback());
 					telemetrySubscriptions[sensorId] = list;
 				}
 			}
@@ -1381,9 +1353,7 @@ namespace AssemblyLoader
 
 			ISemEDNConnectionServiceCallback cb = ctx.GetCallbackChannel<ISemEDNConnectionServiceCallback>();
 		
-		    Dictionary<string, List<ISemEDNConnectionServiceCallback>> lock0 = telemetrySubscriptions;
-
-			lock (lock0)
+			lock (telemetrySubscriptions)
 			{
 				if (telemetrySubscriptions.ContainsKey(sensorId))
 				{
@@ -1396,7 +1366,7 @@ namespace AssemblyLoader
 			}
 		}
 
-		public void BeginInquiry(Object userdata, Boolean ProbeUSB)
+		public void BeginInquiry(Object userdata, Boolean probeUSB)
 		{
 			if(!ConfirmRegistration())
 			{
@@ -1448,11 +1418,11 @@ namespace AssemblyLoader
 			// discovery-complete event and one from ActivateEDN.
 			if((Interlocked.Increment(ref inquiryCount)) <= 1)
 			{
-				SemIWrapConnectionManager sim = SemIWrapConnectionManager.Instance;
+				SemIWrapConnectionManager iwrapManager = SemIWrapConnectionManager.Instance;
 				
-				Boolean WasSensorFound = sim.ConnectedIWrapDeviceCount > 0;
+				Boolean wasSensorFound = iwrapManager.ConnectedIWrapDeviceCount > 0;
 					
-				if(WasSensorFound && !ProbeUSB)
+				if(wasSensorFound && !probeUSB)
 				{
 					// A second increment is needed when both the iWrap discovery and ActivateEDN
 					// will run, so that the inquiry only completes after both have called
@@ -1460,16 +1430,16 @@ namespace AssemblyLoader
 					Interlocked.Increment(ref inquiryCount);
 				}
 				
-				if(WasSensorFound)
+				if(wasSensorFound)
 				{
-					sim.LanratiaSensorFound += new EventHandler<LanratiaBluetoothInfoEventArgs>(OnSemIWrapLanratiaSensorFound);
-					sim.SensorDiscoveryComplete += new EventHandler(OnSemIWrapLanratiaDiscoveryComplete);
-					sim.DiscoverDevicesAsync();
+					iwrapManager.LanratiaSensorFound += new EventHandler<LanratiaBluetoothInfoEventArgs>(OnSemIWrapLanratiaSensorFound);
+					iwrapManager.SensorDiscoveryComplete += new EventHandler(OnSemIWrapLanratiaDiscoveryComplete);
+					iwrapManager.DiscoverDevicesAsync();
 				}
 
 				// ActivateEDN runs when no iWrap device is connected, or when USB probing was not
 				// asked for.
-				if(!WasSensorFound || !ProbeUSB) 
+				if(!wasSensorFound || !probeUSB) 
 				{
 					ThreadPool.QueueUserWorkItem(new WaitCallback(
 						delegate(Object stateObj)
@@ -1495,11 +1465,11 @@ namespace AssemblyLoader
 
 				if(serverList != null)
 				{
-					foreach(WrapServerUtilities.IAccessServerInfo iasi in serverList)
+					foreach(WrapServerUtilities.IAccessServerInfo server in serverList)
 					{
-						if(iasi != null)
+						if(server != null)
 						{
-							IList<WrapServerUtilities.WrapBluetoothDeviceInfo> list = iasi.DiscoverDevices(delegate(WrapServerUtilities.WrapBluetoothDeviceInfo dev)
+							IList<WrapServerUtilities.WrapBluetoothDeviceInfo> list = server.DiscoverDevices(delegate(WrapServerUtilities.WrapBluetoothDeviceInfo dev)
 							{
 								BeginInquiry(dev);
 							});
@@ -1513,7 +1483,7 @@ namespace AssemblyLoader
 							}
 							else
 							{
-								EdnGateway.WriteLog("IW " + iasi.SerialNumber + " returned no sensors");
+								EdnGateway.WriteLog("IW " + server.SerialNumber + " returned no sensors");
 							}
 						}
 						else
@@ -1610,14 +1580,14 @@ namespace AssemblyLoader
 
 		private void OnSemIWrapLanratiaDiscoveryComplete(Object sender, EventArgs e)
 		{
-			SemIWrapConnectionManager sim = SemIWrapConnectionManager.Instance;
+			SemIWrapConnectionManager iwrapManager = SemIWrapConnectionManager.Instance;
 
-			if(sim != null)
+			if(iwrapManager != null)
 			{
 				// Unsubscribing with a new delegate works because delegates compare equal by
 				// method and target. This keeps a later inquiry from attaching the handlers twice.
-				sim.LanratiaSensorFound -= new EventHandler<LanratiaBluetoothInfoEventArgs>(OnSemIWrapLanratiaSensorFound);
-				sim.SensorDiscoveryComplete -= new EventHandler(OnSemIWrapLanratiaDiscoveryComplete);
+				iwrapManager.LanratiaSensorFound -= new EventHandler<LanratiaBluetoothInfoEventArgs>(OnSemIWrapLanratiaSensorFound);
+				iwrapManager.SensorDiscoveryComplete -= new EventHandler(OnSemIWrapLanratiaDiscoveryComplete);
 			}
 			
 			EndInquiry();

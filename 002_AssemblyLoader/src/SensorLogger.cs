@@ -20,12 +20,9 @@ namespace AssemblyLoader {
         /// </summary>
         private static bool? debugLogEnabled = null;
 
-        static SensorLogger() {
-        }
-
         public SensorLogger(ClientSession clientSession) {
             if (clientSession == null) {
-                throw new ArgumentNullException("serviceType");
+                throw new ArgumentNullException("clientSession");
             }
             session = clientSession;
         }

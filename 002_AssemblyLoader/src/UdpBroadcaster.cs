@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace AssemblyLoader {
     /// <summary>
@@ -43,9 +42,7 @@ namespace AssemblyLoader {
                 EdnGateway.WriteLog("Unicast intitiated for " + localEndpoint.ToString() + " on " + targetPort + ", daary");
                 socket.Bind(localEndpoint);
                 BeginReceive();
-                // Non-short-circuit & evaluates both operands, but with bools the result equals
-                // &&.
-                if (messageHandler != null & raiseEndpoints) {
+                if (messageHandler != null && raiseEndpoints) {
                     RaiseLocalEndpoints();
                 }
             } catch (Exception ex) {
@@ -78,17 +75,11 @@ namespace AssemblyLoader {
             Socket current = socket;
             if (current == null)
                 return;
-            bool lockTaken = false;
-            try {
-                Monitor.Enter(current, ref lockTaken);
+            lock (current) {
                 if (socket != null) {
                     socket.Close();
                 }
                 socket = null;
-            } finally {
-                if (lockTaken) {
-                    Monitor.Exit(current);
-                }
             }
         }
 
@@ -120,7 +111,7 @@ namespace AssemblyLoader {
                         CompressedPacket packet = new CompressedPacket(data, data.Length);
                         // Logs compressed size as a percent of the ASCII size, e.g. 40 bytes from
                         // 100 gives 40%; an empty message divides by zero and prints NaN.
-                        EdnGateway.WriteLog("Sending " + packet.GetLength() + " bytes (" + Math.Round((double)packet.GetLength() / (double)data.Length * 100.0, 0, MidpointRounding.AwayFromZero) + "%)");
+                        EdnGateway.WriteLog("Sending " + packet.GetLength() + " bytes (" + Math.Round((double)packet.GetLength() / data.Length * 100.0, 0, MidpointRounding.AwayFromZero) + "%)");
                         if (!synchronous) {
                             socket.BeginSendTo(packet.GetData(), 0, packet.GetLength(), SocketFlags.None, target, new AsyncCallback(EndSend), null);
                         } else {
@@ -146,7 +137,7 @@ namespace AssemblyLoader {
                         }
                         byte[] data = Encoding.ASCII.GetBytes(message);
                         CompressedPacket packet = new CompressedPacket(data, data.Length);
-                        EdnGateway.WriteLog("Sending " + packet.GetLength() + " bytes (" + Math.Round((double)packet.GetLength() / (double)data.Length * 100.0, 0, MidpointRounding.AwayFromZero) + "%)");
+                        EdnGateway.WriteLog("Sending " + packet.GetLength() + " bytes (" + Math.Round((double)packet.GetLength() / data.Length * 100.0, 0, MidpointRounding.AwayFromZero) + "%)");
                         if (!synchronous) {
                             socket.BeginSendTo(packet.GetData(), 0, packet.GetLength(), SocketFlags.None, endpoint, new AsyncCallback(EndSend), null);
                         } else {

@@ -33,7 +33,7 @@ namespace Program.Tests.Node
             folder.Write(EdnConfigurationFolder.Sensors, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../002_AssemblyLoader/config/EDNBTConnections.json")));
             Console.SetOut(TextWriter.Synchronized(output));
             Gateway = EdnGateway.ResetInstance();
-            Assert.True(Gateway.Start2());
+            Assert.True(Gateway.Start());
         }
 
         public string Log { get { return output.ToString(); } }
