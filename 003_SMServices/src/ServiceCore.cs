@@ -28,7 +28,7 @@ namespace SMServices
         /// Replaced with a fresh tick count each time the host starts, so a reload gives a new
         /// instance ID in the log.
         /// </summary>
-        private String _instanceGuid = Environment.TickCount.ToString();
+        private String _instanceId = Environment.TickCount.ToString();
         private Object _syncInfo = new Object();
         private DateTime _configLastModified;
 
@@ -137,7 +137,7 @@ namespace SMServices
                 SQLiteDatabase db = new SQLiteDatabase();
                 DirectoryInfo info = new DirectoryInfo(SMController.DefaultConfigurationPath);
                 long highestDbVersion = 0;
-                SQLiteDatabase.DatabaseStatus st;
+                SQLiteDatabase.DatabaseStatus status;
 
                 //Check for default database file. If it is missing then create it.
                 string defaultPath = Path.Combine(SMController.DefaultConfigurationPath, "DataStore.sqldb");
@@ -155,15 +155,15 @@ namespace SMServices
                             photoServiceId > 0)
                         {
                             //This is a legitimate archive database file.
-                            st = db.InitDatabase(f.FullName, out highestDbVersion);
-                            LogOutput("        DATABASE STATUS [" + f.Name + "]: " + st.ToString() + " v" + highestDbVersion.ToString());
+                            status = db.InitDatabase(f.FullName, out highestDbVersion);
+                            LogOutput("        DATABASE STATUS [" + f.Name + "]: " + status.ToString() + " v" + highestDbVersion.ToString());
                         }
                     }
                 }
 
                 //Initialize a new instance of the data store.
-                st = db.InitDatabase(defaultPath, out highestDbVersion);
-                LogOutput("        DATABASE STATUS [" + Path.GetFileName(defaultPath) + "]: " + st.ToString() + " v" + highestDbVersion.ToString());
+                status = db.InitDatabase(defaultPath, out highestDbVersion);
+                LogOutput("        DATABASE STATUS [" + Path.GetFileName(defaultPath) + "]: " + status.ToString() + " v" + highestDbVersion.ToString());
 
                 //Start the main service host and instantiate service file.
                 StartServiceHost();
@@ -222,8 +222,8 @@ namespace SMServices
                 LogOutput("        SERVICE \"" + configInfo.Name + "\" IS COMING ONLINE.. [ID: " + configInfo.ServerId + "]");
                 _connectionService = new SubjectManagementService(new SQLiteDatabaseLayer(), configInfo);
 
-                _instanceGuid = Environment.TickCount.ToString();
-                LogOutput("        INSTANCE ID: " + _instanceGuid);
+                _instanceId = Environment.TickCount.ToString();
+                LogOutput("        INSTANCE ID: " + _instanceId);
 
                 LogOutput("        Creating connection service.");
 
@@ -231,7 +231,7 @@ namespace SMServices
                 _connectionUri = configInfo.ServiceAddress;
 
                 // bind as a rest service
-                string sqlitePipeName = "net.pipe://localhost/SubjectManagement";
+                string pipeAddress = "net.pipe://localhost/SubjectManagement";
 
                 List<Uri> uris = new List<Uri>();
                 if (!string.IsNullOrWhiteSpace(configInfo.ServiceAddress))
@@ -243,7 +243,7 @@ namespace SMServices
                 }
 
                 if (configInfo.PipeChannelEnabled)
-                    uris.Add(new Uri(sqlitePipeName));
+                    uris.Add(new Uri(pipeAddress));
 
                 // With no HTTP address and the pipe disabled, nothing is opened and
                 // _hostConnections keeps its previous, closed value.
@@ -267,33 +267,33 @@ namespace SMServices
                         metadataBehavior.MetadataExporter.SetPolicyVersion(PolicyVersion.Policy15);
                         _hostConnections.Description.Behaviors.Add(metadataBehavior);
 
-                        WebHttpBinding sbind = new WebHttpBinding();
-                        sbind.BypassProxyOnLocal = true;
-                        sbind.UseDefaultWebProxy = false;
-                        sbind.HostNameComparisonMode = HostNameComparisonMode.WeakWildcard;
+                        WebHttpBinding binding = new WebHttpBinding();
+                        binding.BypassProxyOnLocal = true;
+                        binding.UseDefaultWebProxy = false;
+                        binding.HostNameComparisonMode = HostNameComparisonMode.WeakWildcard;
 
-                        sbind.SendTimeout = TimeSpan.FromSeconds(60.0);
-                        sbind.OpenTimeout = TimeSpan.FromSeconds(60.0);
-                        sbind.ReceiveTimeout = TimeSpan.FromSeconds(60.0);
+                        binding.SendTimeout = TimeSpan.FromSeconds(60.0);
+                        binding.OpenTimeout = TimeSpan.FromSeconds(60.0);
+                        binding.ReceiveTimeout = TimeSpan.FromSeconds(60.0);
                         // The size limits are set to Int32.MaxValue and requests are streamed, so
                         // large uploads are not rejected by WCF quotas.
-                        sbind.MaxReceivedMessageSize = Int32.MaxValue;
-                        sbind.MaxBufferSize = Int32.MaxValue;
-                        sbind.MaxBufferPoolSize = Int32.MaxValue;
-                        sbind.TransferMode = TransferMode.StreamedRequest;
-                        sbind.CrossDomainScriptAccessEnabled = true;
-                        sbind.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
-                        sbind.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
-                        sbind.Security.Mode = WebHttpSecurityMode.None;
-                        sbind.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+                        binding.MaxReceivedMessageSize = Int32.MaxValue;
+                        binding.MaxBufferSize = Int32.MaxValue;
+                        binding.MaxBufferPoolSize = Int32.MaxValue;
+                        binding.TransferMode = TransferMode.StreamedRequest;
+                        binding.CrossDomainScriptAccessEnabled = true;
+                        binding.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
+                        binding.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
+                        binding.Security.Mode = WebHttpSecurityMode.None;
+                        binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
 
                         // allow ssl
                         if (uri.ToString().StartsWith("https"))
                         {
-                            sbind.Security.Mode = WebHttpSecurityMode.Transport;
+                            binding.Security.Mode = WebHttpSecurityMode.Transport;
                         }
 
-                        _hostConnections.AddServiceEndpoint(typeof(ISubjectManagementService), sbind, "");
+                        _hostConnections.AddServiceEndpoint(typeof(ISubjectManagementService), binding, "");
                         // Find returns the debug behavior that WebServiceHost is expected to add
                         // already; if it were absent, this line would throw.
                         var serviceDebugBehavior = _hostConnections.Description.Behaviors.Find<ServiceDebugBehavior>();

@@ -95,27 +95,27 @@ namespace SMServices
 
         public bool IsAdmin
         {
-            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.Administrator); ; }
+            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.Administrator); }
         }
 
         public bool IsStandardUser
         {
-            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.StandardUser); ; }
+            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.StandardUser); }
         }
 
         public bool IsMonitorUser
         {
-            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.Monitor); ; }
+            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.Monitor); }
         }
 
         public bool IsAnalystUser
         {
-            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.Analyst); ; }
+            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.Analyst); }
         }
 
         public bool IsDataUser
         {
-            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.DataAgent); ; }
+            get { return User != null && User.Type == UserClassManager.GetStringValue(UserClass.DataAgent); }
         }
 
         /// <summary>
