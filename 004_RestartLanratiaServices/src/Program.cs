@@ -37,7 +37,7 @@ namespace Restart_Lanratia_Services
             {
                 using (ServiceController theService = new ServiceController(_serviceName))
                 {
-                    TimeSpan width = TimeSpan.FromMilliseconds(_serviceStateTimeOut);
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(_serviceStateTimeOut);
 
                     // The action runs before waiting; Start or Stop throws if the service is already
                     // in that state, so the call prints [FAILED] rather than [OK].
@@ -45,7 +45,7 @@ namespace Restart_Lanratia_Services
 
                     // Throws a timeout exception after 15 seconds, which the catch below reports as a
                     // failure.
-                    theService.WaitForStatus(theStatus, width);
+                    theService.WaitForStatus(theStatus, timeout);
                 }
             }
             catch
