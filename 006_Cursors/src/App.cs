@@ -70,17 +70,17 @@ namespace Cursors
 					return;
 				}
 
-				if (singleInstance.dn() == true)
+				if (singleInstance.IsFirstInstance() == true)
 				{
-					singleInstance.dm(Dispatcher);
-					singleInstance.dj(OnSecondInstanceStarted);
-					singleInstance.dq();
+					singleInstance.SetDispatcher(Dispatcher);
+					singleInstance.AddArgumentsReceivedHandler(OnSecondInstanceStarted);
+					singleInstance.StartListening();
 				}
 				else
 				{
 					try
 					{
-						singleInstance.dp(e.Args);
+						singleInstance.SendArguments(e.Args);
 						Current.Shutdown();
 						return;
 					}
@@ -175,12 +175,11 @@ namespace Cursors
 		private bool TryLoadConfigurationFile(string[] args)
 		{
 			string fileName = null;
-			string[] arguments = args;
 
 			bool found = false;
 			try
 			{
-				foreach (string arg in arguments)
+				foreach (string arg in args)
 				{
 					if (found == true)
 					{
@@ -415,7 +414,7 @@ namespace Cursors
 								if (bindAddress != null)
 								{
 									WrapConnectionInfo connection = new WrapConnectionInfo();
-									connection.TargetPort = (int)settingsViewModel.AccessServerSettings.TcpPort;
+									connection.TargetPort = settingsViewModel.AccessServerSettings.TcpPort;
 									connection.ServiceProfile = 1;
 									connection.TargetIPAddress = bindAddress;
 
@@ -560,7 +559,7 @@ namespace Cursors
 
 				if (MainWindow.DataContext is NetworkSettingsViewModel viewModel)
 				{
-					bool hasSwitch = ContainsDialogSwitch(e.ai());
+					bool hasSwitch = ContainsDialogSwitch(e.GetPayload());
 					viewModel.AdvancedDialog |= !hasSwitch;
 				}
 			}
@@ -591,7 +590,7 @@ namespace Cursors
 		{
 			App app = new App(true);
 			app.InitializeComponent();
-			int exitCode = app.Run();
+			app.Run();
 		}
 
 #endregion

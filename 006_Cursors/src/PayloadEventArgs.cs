@@ -14,7 +14,7 @@ namespace Cursors
 			this.payload = payload;
 		}
 
-		public T ai()
+		public T GetPayload()
 		{
 			return payload;
 		}

@@ -28,7 +28,7 @@ namespace Cursors
 		/// <summary>
 		/// Takes the instance's mutex: true when this is the first instance.
 		/// </summary>
-		public bool dn()
+		public bool IsFirstInstance()
 		{
 			bool created;
 			mutex = new Mutex(true, name, out created);
@@ -38,7 +38,7 @@ namespace Cursors
 		/// <summary>
 		/// Sets the dispatcher that raises the arguments of later instances.
 		/// </summary>
-		public void dm(Dispatcher target)
+		public void SetDispatcher(Dispatcher target)
 		{
 			dispatcher = target;
 		}
@@ -46,7 +46,7 @@ namespace Cursors
 		/// <summary>
 		/// Adds a handler for the arguments of later instances.
 		/// </summary>
-		public void dj(EventHandler<PayloadEventArgs<string[]>> handler)
+		public void AddArgumentsReceivedHandler(EventHandler<PayloadEventArgs<string[]>> handler)
 		{
 			argumentsReceived += handler;
 		}
@@ -54,7 +54,7 @@ namespace Cursors
 		/// <summary>
 		/// Starts listening for later instances.
 		/// </summary>
-		public void dq()
+		public void StartListening()
 		{
 			new Thread(Listen) { IsBackground = true }.Start();
 		}
@@ -62,7 +62,7 @@ namespace Cursors
 		/// <summary>
 		/// Hands arguments to the first instance; throws when there is none.
 		/// </summary>
-		public void dp(string[] args)
+		public void SendArguments(string[] args)
 		{
 			using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", name, PipeDirection.Out))
 			{

@@ -5,7 +5,7 @@ namespace Cursors
         /// <summary>
         /// Named GetEnumerator, so foreach over an IItemSequence uses this typed cursor directly.
         /// </summary>
-        Cursors.IGenericCursor<T> GetEnumerator();
+        IGenericCursor<T> GetEnumerator();
     }
     interface ICursorSource
     {
