@@ -167,13 +167,7 @@ namespace AssemblyLoader
 			// to be set.
 			if (!this.IsEnabled())
 			{
-				string[] parts = new string[5];
-				parts[0] = StringTable.GetString(-121642798);
-				parts[1] = displayName;
-				parts[2] = StringTable.GetString(-121642753);
-				parts[3] = this.GetRemoteEndpoint().Address;
-				parts[4] = StringTable.GetString(-121642779);
-				return string.Concat(parts);
+				return StringTable.GetString(-121642798) + displayName + StringTable.GetString(-121642753) + this.GetRemoteEndpoint().Address + StringTable.GetString(-121642779);
 			}
 			return StringTable.GetString(-121642771) + displayName + StringTable.GetString(-121642779);
 		}

@@ -212,8 +212,8 @@ namespace AssemblyLoader {
 
 
             lock (syncRoot) {
-                return string.Concat(new object[] { "$WCR,", adminInfo.Id, ",", adminInfo.FriendlyName, ",", discoveryToken, ",", adminInfo.AllowRemoteConnections ? "Y" : "N", ",", 2, ",",
-                    adminInfo.NodeDomain, ",", sensors.ToString(), ",", streamUri.Replace(@"localhost", Dns.GetHostName()) });
+                return "$WCR," + adminInfo.Id + "," + adminInfo.FriendlyName + "," + discoveryToken + "," + (adminInfo.AllowRemoteConnections ? "Y" : "N") + "," + 2 + ","
+                    + adminInfo.NodeDomain + "," + sensors.ToString() + "," + streamUri.Replace(@"localhost", Dns.GetHostName());
             }
 
         }
@@ -261,7 +261,7 @@ namespace AssemblyLoader {
                 first = false;
             }
 
-            return string.Concat(new object[] { "$WCR&", 3, ",", adminInfo.Id, ",", adminInfo.FriendlyName, ",", adminInfo.AllowRemoteConnections ? "Y" : "N", ",", adminInfo.NodeDomain, ",", report.ToString() });
+            return "$WCR&" + 3 + "," + adminInfo.Id + "," + adminInfo.FriendlyName + "," + (adminInfo.AllowRemoteConnections ? "Y" : "N") + "," + adminInfo.NodeDomain + "," + report.ToString();
         }
 
 
@@ -850,7 +850,7 @@ namespace AssemblyLoader {
                         }
 
 
-                        if ((connectionService.GetIdleTimeout() != -1 ? connectionService.GetIdleTimeout() : 0) != newAdminInfo.IdleTimeOut * 1000) {
+                        if ((connectionService.GetIdleTimeout() != Timeout.Infinite ? connectionService.GetIdleTimeout() : 0) != newAdminInfo.IdleTimeOut * 1000) {
                             WriteLog(StringTable.GetString(-121638193));
 
                             connectionService.SetIdleTimeout(newAdminInfo.IdleTimeOut * 1000);

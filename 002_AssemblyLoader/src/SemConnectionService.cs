@@ -181,9 +181,9 @@ namespace AssemblyLoader
 
 		public int GetIdleTimeout()
 		{
-			// -1 is Timeout.Infinite, so a non-positive timeout leaves the timer stopped.
+			// A non-positive timeout leaves the timer stopped.
 			if (idleTimeout <= 0)
-				return -1;
+				return Timeout.Infinite;
 
 			return idleTimeout;
 		}
